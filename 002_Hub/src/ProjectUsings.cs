@@ -1,0 +1,16 @@
+global using System;
+global using System.Linq;
+global using System.Diagnostics;
+global using System.Collections.Generic;
+global using Serilog;
+global using DalveLio.Core;
+global using DalveLio.Core.Diagnostics;
+global using DalveLio.Core.Models;
+global using DalveLio.Action;
+global using DalveLio.Action.Diagnostics;
+global using DalveLio.Action.Models;
+global using DalveLio.Context;
+global using DalveLio.DeviceDetector;
+global using DalveLio.Security;
+global using DalveLio.Security.Diagnostics;
+global using DalveLio.OSDetect;

@@ -1,0 +1,6 @@
+using System.Runtime;
+using System.Windows;
+
+namespace DalveLio.Bootstrapper
+{
+}
