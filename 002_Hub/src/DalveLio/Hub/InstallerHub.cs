@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Ixtelin.Analytics.Client;
 using DalveLio.Core;
 using DalveLio.Core.Bigdata;
 using DalveLio.Core.Bigdata.IxtelinData;

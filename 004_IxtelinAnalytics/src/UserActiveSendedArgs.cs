@@ -1,0 +1,17 @@
+using System;
+
+namespace Ixtelin.Analytics
+{
+    /// <summary>
+    /// Active报告发送后的事件参数
+    /// </summary>
+    public class UserActiveSendedArgs : EventArgs
+    {
+        public UserActiveSendedArgs(bool isSended)
+        {
+            IsSended = isSended;
+        }
+
+        public bool IsSended { get; private set; }
+    }
+}

@@ -1,0 +1,19 @@
+using System.IO;
+
+namespace ServerStandIn
+{
+    /// <summary>
+    /// The folder whose files the server hands out.
+    /// </summary>
+    public class DataFolder
+    {
+        public DataFolder(string path)
+        {
+            Path = path;
+        }
+
+        public string Path { get; }
+
+        public string Combine(params string[] parts) => System.IO.Path.Combine(Path, System.IO.Path.Combine(parts));
+    }
+}
