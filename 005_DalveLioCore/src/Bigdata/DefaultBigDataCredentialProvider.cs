@@ -49,6 +49,8 @@ namespace DalveLio.Core.Bigdata
                 _credentialXApiKey = ProdAccessKey;
                 _streamName = ProdStreamArn;
             }
+            // DALVELIO_BIGDATA_TOKEN_URL, when set, replaces the token service URL.
+            _noAuthCredentialUrl = Environment.GetEnvironmentVariable("DALVELIO_BIGDATA_TOKEN_URL") ?? _noAuthCredentialUrl;
 
             _httpClient = new HttpClient();
         }
@@ -63,14 +65,20 @@ namespace DalveLio.Core.Bigdata
         {
             string? url = noAuth ? _noAuthCredentialUrl : _credentialUrl;
 
-            using var request = new HttpRequestMessage(HttpMethod.Post, url);
-            // With a user token the header is "uuid&token"; without one it is just the UUID.
-            string uuidToken = string.IsNullOrEmpty(userToken) ? uuid : $"{uuid}&{userToken}";
-            request.Headers.Add("X-Api-Key", _credentialXApiKey);
-            request.Headers.Add("authorizationToken", uuidToken);
-            JsonObject jsonData = new JsonObject();
-            jsonData["uuid"] = uuid;
-            request.Content = new StringContent(jsonData.ToString(), Encoding.UTF8, "application/json");
+            // A request message can be sent only once, so each attempt builds its own.
+            HttpRequestMessage NewRequest()
+            {
+                var request = new HttpRequestMessage(HttpMethod.Post, url);
+                // With a user token the header is "uuid&token"; without one it is just the UUID.
+                string uuidToken = string.IsNullOrEmpty(userToken) ? uuid : $"{uuid}&{userToken}";
+                request.Headers.Add("X-Api-Key", _credentialXApiKey);
+                request.Headers.Add("authorizationToken", uuidToken);
+                JsonObject jsonData = new JsonObject();
+                jsonData["uuid"] = uuid;
+                request.Content = new StringContent(jsonData.ToString(), Encoding.UTF8, "application/json");
+                return request;
+            }
+
             var option = new JsonSerializerOptions()
             {
                 ReadCommentHandling = JsonCommentHandling.Skip,
@@ -78,15 +86,15 @@ namespace DalveLio.Core.Bigdata
             };
             // A failed response is retried twice with a 2-second pause, three attempts in total,
             // before the status check throws.
-            var response = await _httpClient.SendAsync(request);
+            var response = await _httpClient.SendAsync(NewRequest());
             if (!response.IsSuccessStatusCode)
             {
                 await Task.Delay(TimeSpan.FromSeconds(2));
-                response = await _httpClient.SendAsync(request);
+                response = await _httpClient.SendAsync(NewRequest());
                 if (!response.IsSuccessStatusCode)
                 {
                     await Task.Delay(TimeSpan.FromSeconds(2));
-                    response = await _httpClient.SendAsync(request);
+                    response = await _httpClient.SendAsync(NewRequest());
                 }
             }
 

@@ -8,6 +8,11 @@ using System.Windows.Media.Animation;
 namespace DalveLio.UI.IxtelinControls
 {
     /// <summary>
+    /// Builds the content object for a dialog type from its parameter.
+    /// </summary>
+    public delegate object IxtelinDialogFrameCreateDialogContentDelegate(Type dialogType, object parameter);
+
+    /// <summary>
     /// Hosts stacked modal dialogs in PART_DialogsPanel, with the last child being the topmost. The
     /// background and the click area are shown only while at least one dialog is open.
     /// </summary>

@@ -9,6 +9,15 @@ using System.Windows.Media.Animation;
 namespace DalveLio.UI.IxtelinControls
 {
     /// <summary>
+    /// Passes a parameter to a page object that already exists.
+    /// </summary>
+    public delegate void IxtelinFrameChangePageParameterDelegate(object page, object parameter);
+    /// <summary>
+    /// Creates the page for a type, given its parameter.
+    /// </summary>
+    public delegate object IxtelinFrameCreatePageDelegate(Type pageType, object parameter);
+
+    /// <summary>
     /// Shows one page at a time, fading the old page out and the new one in. History is kept to at
     /// most 20 entries, with browser-style forward trimming.
     /// </summary>

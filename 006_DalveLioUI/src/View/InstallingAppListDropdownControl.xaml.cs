@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using DalveLio.UI.Resources.FocusEffect;
 
 namespace DalveLio.UI.View
 {

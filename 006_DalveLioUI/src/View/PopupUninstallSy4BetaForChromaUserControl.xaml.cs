@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using DalveLio.UI.Language.Attached;
-using DalveLio.UI.Language;
 using DalveLio.UI.Navigation;
 
 namespace DalveLio.UI.View

@@ -7,8 +7,6 @@ using DalveLio.Core.Models;
 using DalveLio.Core.Pack;
 using DalveLio.Hub;
 using DalveLio.UI.Error;
-using DalveLio.UI.Extensions;
-using DalveLio.UI.Language;
 using DalveLio.UI.Language.Service;
 using DalveLio.UI.Navigation;
 using DalveLio.UI.View;
