@@ -33,6 +33,7 @@ namespace ServerStandIn
                 await next();
             });
             AnalyticsRoutes.Map(app);
+            CatalogueRoutes.Map(app);
             BigDataRoutes.Map(app);
             return app;
         }

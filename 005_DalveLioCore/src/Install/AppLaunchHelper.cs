@@ -9,6 +9,7 @@ namespace DalveLio.Core.Install
     using System.Threading.Tasks;
     using Microsoft.Extensions.Logging;
     using PInvoke;
+    using DalveLio.Core.Common;
     using DalveLio.Core.Security;
     using static PInvoke.Kernel32;
 
@@ -52,7 +53,7 @@ namespace DalveLio.Core.Install
         /// <param name="path">target.</param>
         /// <param name="args">target args.</param>
         /// <param name="_logger">Logger instance</param>
-        public static void StartProcessOnOsLoginUserWithoutElevated(string path, string args, ILogger _logger = null)
+        public static void StartProcessOnOsLoginUserWithoutElevated(string path, string args = null, ILogger _logger = null)
         {
             bool isSystem = false;
 

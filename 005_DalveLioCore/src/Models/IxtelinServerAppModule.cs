@@ -3,6 +3,7 @@ using System.Text.Json.Serialization;
 using Version = System.Version;
 using Environment = System.Environment;
 using File = System.IO.File;
+using Config = DalveLio.Core.Common.Config;
 namespace DalveLio.Core.Models
 {
 	public class IxtelinServerAppModule

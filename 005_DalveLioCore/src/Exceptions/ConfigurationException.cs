@@ -1,0 +1,11 @@
+using System;
+
+namespace DalveLio.Core.Exceptions
+{
+    /// <summary>
+    /// An error in the installer configuration.
+    /// </summary>
+    public class ConfigurationException : Exception
+    {
+    }
+}
