@@ -12,6 +12,12 @@ namespace DalveLio.Core.Common
         /// Scanned for account folders to pick the uuid sent with analytics events.
         /// </summary>
         public static readonly string IxtelinCentralAccountPath = @"C:\ProgramData\Ixtelin\Ixtelin Central\Accounts";
+        /// <summary>
+        /// Where the apps and devices registered for Ixtelin Central are recorded for its service
+        /// to read. The DALVELIO_CENTRAL_REGISTRATION_PATH environment variable points it elsewhere.
+        /// </summary>
+        public static readonly string IxtelinCentralRegistrationPath =
+            Environment.GetEnvironmentVariable("DALVELIO_CENTRAL_REGISTRATION_PATH") ?? @"C:\ProgramData\Ixtelin\Ixtelin Central\Registrations";
         public static readonly string IxtelinCentralProcName = @"IxtelinCentralService";
 
         public static readonly string AssemblyName = "DalveLio";

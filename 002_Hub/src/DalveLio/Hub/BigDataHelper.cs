@@ -12,6 +12,7 @@ using DalveLio.CompatibleV1;
 using DalveLio.Core.Bigdata;
 using DalveLio.Core.Bigdata.IxtelinData;
 using DalveLio.Core.Models;
+using DalveLio.Core.Common;
 
 namespace DalveLio.Hub
 {

@@ -15,13 +15,10 @@ using DalveLio.Core.Bigdata.IxtelinData;
 using DalveLio.Core.Common;
 using DalveLio.Core.Events;
 using DalveLio.Core.Exceptions;
-using DalveLio.Core.Manifests;
 using DalveLio.Core.Models;
 using DalveLio.CompatibleV1;
 using DalveLio.CompatibleV1.Central;
-using DalveLio.Core.Download;
 using IxtelinDetectManagerWrapper;
-using DalveLio.Core.Models.ETW;
 using ConfigurationException = DalveLio.Core.Exceptions.ConfigurationException;
 using Config = DalveLio.Core.Common.Config;
 

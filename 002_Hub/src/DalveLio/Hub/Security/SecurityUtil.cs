@@ -81,7 +81,7 @@ namespace DalveLio.Hub.Security
 
                 // The ACL applies only when the folder is newly created. If the path already
                 // exists, its permissions are left as they are.
-                Directory.CreateDirectory(folderPath, security);
+                security.CreateDirectory(folderPath);
             }
             catch
             {

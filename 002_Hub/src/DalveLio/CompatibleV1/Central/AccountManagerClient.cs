@@ -1,0 +1,6 @@
+namespace DalveLio.CompatibleV1.Central
+{
+    public class AccountManagerClient : IAccountManager
+    {
+    }
+}
