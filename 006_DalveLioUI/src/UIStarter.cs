@@ -9,6 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 using DalveLio.Hub;
 using DalveLio.Core.Bigdata;
+using DalveLio.Core.Common;
 using DalveLio.Core.Models;
 using DalveLio.Core.Security;
 
@@ -19,6 +20,7 @@ using DalveLio.UI.Language.Service;
 
 using DalveLio.UI.View;
 using DalveLio.UI.View.Controls;
+using DalveLio.UI.View.Pages;
 using DalveLio.UI.ViewModel;
 
 namespace DalveLio.UI

@@ -45,6 +45,20 @@ public interface INavigationService
     void Back(bool isUseAnimation = true);
 }
 
+/// <summary>
+/// Navigation of the main window's own frame: the splash pages and the main page.
+/// </summary>
+public interface ITopNavigationService : INavigationService
+{
+}
+
+/// <summary>
+/// Navigation of the main page's frame: the install and uninstall pages.
+/// </summary>
+public interface IMainNavigationService : INavigationService
+{
+}
+
 public interface ITransientNotificationService
 {
     /// <summary>

@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Toolkit.Uwp.Notifications;
 using DalveLio.UI.Language.Service;
 using System;
+using Config = DalveLio.UI.Toast.ToastConfig;
 
 namespace DalveLio.UI.Toast;
 

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using DalveLio.Core.Common;
 using DalveLio.Core.Install;
 using DalveLio.UI.Language.Attached;
 using DalveLio.UI.Navigation;

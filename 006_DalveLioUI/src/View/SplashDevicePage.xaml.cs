@@ -1,4 +1,5 @@
 using Microsoft.Toolkit.Uwp.Notifications;
+using DalveLio.Core.Common;
 using DalveLio.Core.Install;
 using DalveLio.UI.Message;
 using DalveLio.UI.ViewModel;

@@ -1,3 +1,4 @@
+using DalveLio.Core.Common;
 using DalveLio.Core.Install;
 using DalveLio.UI.ViewModel;
 using System.Windows.Controls;

@@ -4,7 +4,7 @@ using DalveLio.Core.Bigdata;
 using DalveLio.Core.Bigdata.IxtelinData;
 using DalveLio.Core.Install;
 using DalveLio.Core.Models;
-using DalveLio.Core.Pack;
+using DalveLio.UI.Model;
 using DalveLio.Hub;
 using DalveLio.UI.Error;
 using DalveLio.UI.Language.Service;
@@ -1389,7 +1389,7 @@ namespace DalveLio.UI.ViewModel
         {
             Application.Current.Dispatcher.BeginInvoke(() =>
             {
-                OnPropertyChanged(null);
+                OnPropertyChanged((string)null);
                 UpdateCommand.NotifyCanExecuteChanged();
                 ResumeCommand.NotifyCanExecuteChanged();
                 InstallCommand.NotifyCanExecuteChanged();

@@ -4,6 +4,7 @@ using Microsoft.Toolkit.Uwp.Notifications;
 using DalveLio.Core;
 using DalveLio.Core.Bigdata;
 using DalveLio.Core.Bigdata.IxtelinData;
+using DalveLio.Core.Common;
 using DalveLio.Core.Events;
 using DalveLio.Core.Models;
 using DalveLio.Core.Security;
