@@ -297,7 +297,7 @@ namespace DalveLio.Bootstrapper
 
                 installerHub.AppInstallStatusChanged += (sender, e) =>
                 {
-                    if (e.App.InstallStatus.IsCancelling() || e.App.InstallStatus.IsInstallFailed())
+                    if (e.App.InstallStatus.IsCancelling() || e.App.InstallStatus.IsInstallFailed() || e.App.InstallStatus == InstallStatus.UninstallFailed)
                     {
                         tcs.TrySetException(new ApplicationException($"Uninstall failed, status: {e.App.InstallStatus}"));
                     }
@@ -306,6 +306,7 @@ namespace DalveLio.Bootstrapper
                 try
                 {
                     installerHub.Uninstall(startupOptions.AppInternalName, true);
+                    await tcs.Task;
                 }
                 catch (Exception ex)
                 {

@@ -52,7 +52,11 @@ namespace DalveLio.Bootstrapper
         /// </summary>
         public static readonly string LogFileFullPath = Path.Combine(logPath, "lwi2_.log");
 
-        public static readonly string IxtelinAnalyticsUrl = "https://analytics.example/v1";
+        /// <summary>
+        /// The environment variable DALVELIO_SERVER_ROOT, when set, replaces the analytics server,
+        /// as it does the servers of DalveLio.Core.Common.Config.
+        /// </summary>
+        public static readonly string IxtelinAnalyticsUrl = Environment.GetEnvironmentVariable("DALVELIO_SERVER_ROOT") ?? "https://analytics.example/v1";
         public static readonly string IxtelinAnalyticsAppName = "lwi2";
 
         // file & dir path in lwi running directory.

@@ -16,6 +16,7 @@ using Serilog.Events;
 using Serilog.Extensions.Logging;
 
 using ILogger = Microsoft.Extensions.Logging.ILogger;
+using SecurityIO = DalveLio.Hub.Security.SecurityUtil;
 
 namespace DalveLio.Bootstrapper
 {

@@ -72,7 +72,7 @@ namespace DalveLio.Tests
                 Assert.Equal("fr-FR", options.Culture);
                 // Without -staging the exe name decides; the test host's name ("testhost") holds no "staging".
                 Assert.False(options.IsStaging);
-                Assert.True(Parse("--dmstagingdm", "true").IsDMStaging);
+                Assert.True(Parse("--dmstaging", "true").IsDMStaging);
             }
             finally
             {
