@@ -25,13 +25,14 @@ namespace DalveLio.Core.Downloader
         }
 
         /// <summary>
-        /// The local path of the file, or an empty string when there is no URL or no file.
+        /// The local path of the file, or null when there is no URL or no file, so the window leaves
+        /// that image out.
         /// </summary>
         public async Task<string> DownloadAsync(string url, string name)
         {
             if (string.IsNullOrEmpty(url))
             {
-                return string.Empty;
+                return null;
             }
 
             string path;
@@ -43,10 +44,10 @@ namespace DalveLio.Core.Downloader
             catch (Exception ex)
             {
                 _logger?.LogWarning(ex, $"Can not cache {url}.");
-                return string.Empty;
+                return null;
             }
 
-            return await FileDownloader.DownloadAsync(_httpClientFactory, _logger, url, path) || File.Exists(path) ? path : string.Empty;
+            return await FileDownloader.DownloadAsync(_httpClientFactory, _logger, url, path) || File.Exists(path) ? path : null;
         }
 
         /// <summary>
