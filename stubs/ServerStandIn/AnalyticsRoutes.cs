@@ -1,3 +1,4 @@
+// Part of the server stand-in (stubs/ServerStandIn): the analytics API, not the real service.
 using System;
 using System.Linq;
 using System.Security.Cryptography;

@@ -1,3 +1,5 @@
+// Part of the server stand-in (stubs/ServerStandIn): the big-data token service and Kinesis, not
+// the real services.
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;

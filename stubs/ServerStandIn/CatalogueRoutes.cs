@@ -1,3 +1,4 @@
+// Part of the server stand-in (stubs/ServerStandIn): the catalogue servers, not the real services.
 using System.IO;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;

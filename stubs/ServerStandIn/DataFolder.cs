@@ -1,3 +1,4 @@
+// Part of the server stand-in (stubs/ServerStandIn): the folder it serves.
 using System.IO;
 
 namespace ServerStandIn

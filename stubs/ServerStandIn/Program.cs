@@ -1,4 +1,4 @@
-// Stand-in for the servers DalveLio talks to (analytics API, and the routes later parts add).
+// Stand-in for the servers DalveLio talks to (analytics, catalogue, big-data token service, Kinesis).
 // It serves what is in its data folder and records every request it gets; it is not the real
 // service. Start: dotnet run --project stubs/ServerStandIn -- --urls http://127.0.0.1:PORT
 using System.Threading.Tasks;

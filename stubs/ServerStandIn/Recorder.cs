@@ -1,3 +1,4 @@
+// Part of the server stand-in (stubs/ServerStandIn): what it records of the requests it gets.
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;

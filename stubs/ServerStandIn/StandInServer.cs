@@ -1,3 +1,4 @@
+// Part of the server stand-in (stubs/ServerStandIn) for the servers DalveLio talks to.
 using System;
 using System.IO;
 using System.Linq;
