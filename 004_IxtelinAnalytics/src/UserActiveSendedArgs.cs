@@ -9,9 +9,6 @@ namespace Ixtelin.Analytics
     {
         public UserActiveSendedArgs(bool isSended)
         {
-            IsSended = isSended;
         }
-
-        public bool IsSended { get; private set; }
     }
 }

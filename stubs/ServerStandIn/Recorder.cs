@@ -11,7 +11,7 @@ namespace ServerStandIn
     /// <summary>
     /// One request as the server got it.
     /// </summary>
-    public record RecordedRequest(string Method, string Path, string Query, IReadOnlyDictionary<string, string> Headers, string Body);
+    public record RecordedRequest(string Method, string Path, IReadOnlyDictionary<string, string> Headers, string Body);
 
     /// <summary>
     /// Keeps every request the server gets, in order of arrival.
@@ -35,7 +35,7 @@ namespace ServerStandIn
             request.Body.Position = 0;
 
             var headers = request.Headers.ToDictionary(h => h.Key, h => h.Value.ToString(), System.StringComparer.OrdinalIgnoreCase);
-            _requests.Enqueue(new RecordedRequest(request.Method, request.Path.Value, request.QueryString.Value, headers, body));
+            _requests.Enqueue(new RecordedRequest(request.Method, request.Path.Value, headers, body));
         }
     }
 }

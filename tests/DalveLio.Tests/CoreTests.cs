@@ -160,11 +160,12 @@ namespace DalveLio.Tests
         [Fact]
         public async Task DeviceInfoStatDataAndDetectManagerArrive()
         {
-            var core = NewCore();
+            var root = Path.Combine(Path.GetTempPath(), "dalvelio-core-" + Guid.NewGuid().ToString("N"));
+            var core = NewCore(root);
 
             var device = await core.GetDeviceInfoAsync(default, 5426, 132, 0, 0);
-            Assert.Equal("Ixtelin Vireo", device.DeviceName);
-            Assert.True(File.Exists(device.ImageLocalPath));
+            Assert.Equal(string.Empty, device.PluginDownloadUrl);
+            Assert.True(File.Exists(Path.Combine(root, "devices", "5426_132_0_0.png")));
             Assert.Null(await core.GetDeviceInfoAsync(default, 1, 2, 3, 4));
 
             Assert.Equal(4.5, (await core.GetStatData()).AppRatings["Chroma"]);

@@ -50,10 +50,7 @@ namespace DalveLio.Core.Downloader
                 {
                     Directory.CreateDirectory(_imageCacheFolder);
                     var imagePath = Path.Combine(_imageCacheFolder, $"{vid}_{pid}_{eid}_{lid}{Path.GetExtension(new Uri(deviceInfo.ImageUrl).LocalPath)}");
-                    if (await FileDownloader.DownloadDeviceImageAsync(_httpClientFactory, _logger, deviceInfo.ImageUrl, imagePath))
-                    {
-                        deviceInfo.ImageLocalPath = imagePath;
-                    }
+                    await FileDownloader.DownloadDeviceImageAsync(_httpClientFactory, _logger, deviceInfo.ImageUrl, imagePath);
                 }
 
                 return deviceInfo;

@@ -8,16 +8,10 @@ namespace DalveLio.Core.Models
 	/// </summary>
 	public class IxtelinDeviceInfo
 	{
-		[JsonPropertyName("name")]
-		public string DeviceName { get; set; } = string.Empty;
-
 		[JsonPropertyName("image_url")]
 		public string ImageUrl { get; set; } = string.Empty;
 
 		[JsonPropertyName("plugin_download_url")]
 		public string PluginDownloadUrl { get; set; } = string.Empty;
-
-		[JsonIgnore]
-		public string ImageLocalPath { get; set; } = string.Empty;
 	}
 }

@@ -15,8 +15,8 @@ namespace DalveLio.CompatibleV1
     /// </summary>
     public class UpdateUtil : IUpdateUtil
     {
-        // The hub sets the endpoint without waiting for it while it registers the modules, so
-        // every read and write of a record takes this lock.
+        // The hub starts some of these calls without waiting for them (window mode), so every
+        // read and write of a record takes this lock.
         private static readonly object _lock = new object();
 
         private static readonly JsonSerializerOptions serializeOptions = new JsonSerializerOptions { WriteIndented = true };

@@ -77,7 +77,7 @@ internal class LanguageResource : ILanguageResource
         string tag = IsContains(ietfLanguageTag) ? ietfLanguageTag : DefaultLanguageTag;
         _languages.TryGetValue(tag, out _texts);
         CurrentLanguageTag = tag;
-        LanguageChanged?.Invoke(this, new LanguageChangedEventArgs(tag));
+        LanguageChanged?.Invoke(this, new LanguageChangedEventArgs());
     }
 
     /// <summary>
