@@ -26,8 +26,7 @@ namespace DalveLio.Tests
         // As InstallerHub creates it: the default credential provider, pointed here by the settings.
         private static KinesisBigDataClient CreateClient() => new KinesisBigDataClient("2.1.0.5", null);
 
-        private JsonElement[] Events(string uuid) => File.ReadAllLines(Path.Combine(_server.DataPath, "kinesis", "lwi_unauth_prod.jsonl"))
-            .Select(line => JsonDocument.Parse(JsonDocument.Parse(line).RootElement.GetProperty("Data").GetString()).RootElement)
+        private JsonElement[] Events(string uuid) => _server.KinesisEvents()
             .Where(e => e.GetProperty("UUID").GetString() == uuid).ToArray();
 
         [Fact]

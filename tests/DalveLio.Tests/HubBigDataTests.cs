@@ -39,8 +39,7 @@ namespace DalveLio.Tests
         }
 
         // No account folder here, so every event goes with the unauthenticated uuid.
-        private JsonElement[] Events(string app) => File.ReadAllLines(Path.Combine(_server.DataPath, "kinesis", "lwi_unauth_prod.jsonl"))
-            .Select(line => JsonDocument.Parse(JsonDocument.Parse(line).RootElement.GetProperty("Data").GetString()).RootElement)
+        private JsonElement[] Events(string app) => _server.KinesisEvents()
             .Where(e => e.GetProperty("EventDimensions").GetProperty("ToApps")[0].GetString() == app).ToArray();
 
         [Fact]

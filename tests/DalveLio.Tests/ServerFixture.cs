@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -23,6 +26,13 @@ namespace DalveLio.Tests
         public Recorder Recorder => App.Services.GetRequiredService<Recorder>();
 
         public virtual string[] Settings => Array.Empty<string>();
+
+        /// <summary>
+        /// The big-data events the stand-in's Kinesis got on the stream of the default credential
+        /// provider, in order.
+        /// </summary>
+        public IEnumerable<JsonElement> KinesisEvents() => File.ReadAllLines(Path.Combine(DataPath, "kinesis", "lwi_unauth_prod.jsonl"))
+            .Select(line => JsonDocument.Parse(JsonDocument.Parse(line).RootElement.GetProperty("Data").GetString()).RootElement);
 
         public async Task InitializeAsync()
         {
