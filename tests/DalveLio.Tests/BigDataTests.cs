@@ -33,7 +33,7 @@ namespace DalveLio.Tests
         public async Task EventLandsWithCredentialIpAndFreshId()
         {
             var item = IxtelinEventDataItem.CreateDataItem(IxtelinEventCategory.Install, IxtelinEventAction.Finished, IxtelinEventLabel.NoDevice,
-                new Dictionary<IxtelinEventDimensionKey, object> { { IxtelinEventDimensionKey.FromApp, "Synapse" }, { IxtelinEventDimensionKey.ToApps, new List<string> { "Cortex" } } });
+                new Dictionary<IxtelinEventDimensionKey, object> { { IxtelinEventDimensionKey.FromApp, "Anne" }, { IxtelinEventDimensionKey.ToApps, new List<string> { "Chroma" } } });
             var client = CreateClient();
 
             await client.SendDataAsync("rzr_42", item);
@@ -43,8 +43,8 @@ namespace DalveLio.Tests
             Assert.Equal(2, sent.Length);
             Assert.Equal(("Install", "Finished", "NoDevice", "2.1.0.5"), (sent[0].GetProperty("EventCategory").GetString(), sent[0].GetProperty("EventAction").GetString(),
                 sent[0].GetProperty("EventLabel").GetString(), sent[0].GetProperty("AppVersion").GetString()));
-            Assert.Equal("Synapse", sent[0].GetProperty("EventDimensions").GetProperty("FromApp").GetString());
-            Assert.Equal("Cortex", sent[0].GetProperty("EventDimensions").GetProperty("ToApps")[0].GetString());
+            Assert.Equal("Anne", sent[0].GetProperty("EventDimensions").GetProperty("FromApp").GetString());
+            Assert.Equal("Chroma", sent[0].GetProperty("EventDimensions").GetProperty("ToApps")[0].GetString());
             Assert.Equal("127.0.0.1", sent[0].GetProperty("IP").GetString());
             Assert.NotEqual(sent[0].GetProperty("EventID").GetString(), sent[1].GetProperty("EventID").GetString());
         }
