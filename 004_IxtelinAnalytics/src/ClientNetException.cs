@@ -109,15 +109,15 @@ namespace Ixtelin.Analytics
                     stringBuilder.Append(kv.Key);
                     stringBuilder.Append("=");
 
-                    // check if key contains "id", "account", "email" and "token"
+                    // check if key contains "id", "account", "email", "token" or "authorization"
                     string key = (kv.Key ?? string.Empty).ToLowerInvariant();
                     // Header values with several entries are joined by commas before masking.
                     string value = string.Join(",", kv.Value) ?? string.Empty;
                     if (!_debug && !string.IsNullOrEmpty(value))
                     {
                         // Outside debug mode, headers whose lowercase name contains id, account,
-                        // email or token are masked, which covers UserID and Authorization.
-                        if (key.Contains("id") || key.Contains("account") || key.Contains("email") || key.Contains("token"))
+                        // email, token or authorization are masked, which covers UserID and Authorization.
+                        if (key.Contains("id") || key.Contains("account") || key.Contains("email") || key.Contains("token") || key.Contains("authorization"))
                         {
                             // Short values keep at most eight leading characters, dropping at
                             // least the last one: "abcd" becomes "abc*". Longer ones keep the

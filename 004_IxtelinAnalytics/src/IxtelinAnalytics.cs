@@ -345,6 +345,11 @@ namespace Ixtelin.Analytics
         /// </summary>
         public void Dispose()
         {
+            if (_disposed)
+            {
+                return;
+            }
+
             // Flag is set first so timer and power callbacks that run during teardown stop
             // rescheduling.
             _disposed = true;
@@ -404,6 +409,7 @@ namespace Ixtelin.Analytics
 
             // get countdown value from server
             TimeSpan? interval = null;
+            bool isSended = false;
 
             // 发送Active报告
             if (!string.IsNullOrEmpty(_uuid))
@@ -423,6 +429,7 @@ namespace Ixtelin.Analytics
                     }
 
                     _logger?.Info("Send active report success.");
+                    isSended = true;
                 }
                 catch (Exception ex)
                 {
@@ -432,8 +439,8 @@ namespace Ixtelin.Analytics
                 // fire event
                 try
                 {
-                    // The event is raised after both success and failure, always with true.
-                    UserActiveSended?.Invoke(this, new UserActiveSendedArgs(true));
+                    // The event is raised after both success and failure, telling which it was.
+                    UserActiveSended?.Invoke(this, new UserActiveSendedArgs(isSended));
                 }
                 catch { }
             }

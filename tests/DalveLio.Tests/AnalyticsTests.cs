@@ -68,6 +68,10 @@ namespace DalveLio.Tests
             var ex = await Assert.ThrowsAsync<ServerException>(() => client.SendLaunchEventAsync(LaunchEventTypes.Launch));
 
             Assert.Equal(1001, ex.Code);
+            // Outside debug mode the signature is masked in the message.
+            var signature = _server.Recorder.To("/v1/collect/launch").Last().Headers["Authorization"];
+            Assert.DoesNotContain(signature, ex.Message);
+            Assert.Contains("Authorization=" + signature.Substring(0, 8) + "*" + signature.Substring(signature.Length - 8), ex.Message);
         }
 
         [Fact]
