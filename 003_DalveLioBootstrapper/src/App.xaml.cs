@@ -305,12 +305,7 @@ namespace DalveLio.Bootstrapper
 
                 try
                 {
-                    // The hub's Uninstall reports a missing app to the dispatcher, not here, so no status would end the wait.
-                    if (!installerHub.GetInstalledApps().Any(p => string.Equals(p.InternalName, startupOptions.AppInternalName, StringComparison.OrdinalIgnoreCase)))
-                    {
-                        throw new ApplicationException($"The app {startupOptions.AppInternalName} is not installed.");
-                    }
-                    installerHub.Uninstall(startupOptions.AppInternalName, true);
+                    await installerHub.Uninstall(startupOptions.AppInternalName, true);
                     await tcs.Task;
                 }
                 catch (Exception ex)

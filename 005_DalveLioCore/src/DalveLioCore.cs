@@ -259,8 +259,7 @@ namespace DalveLio.Core
 								// The cache name is the app internal name, an underscore and the
 								// last path part of the URL. For example, app "foo" with icon file
 								// "icon.png" is saved as "foo_icon.png".
-								Uri uri = new Uri(usp.USPIconLink);
-								if (uri.Segments.Length != 0)
+								if (Uri.TryCreate(usp.USPIconLink, UriKind.Absolute, out Uri uri) && uri.Segments.Length != 0)
 								{
 									string fileName = Path.GetFileName(uri.LocalPath);
 									string saveName = app.AppInternalName + "_" + fileName;
@@ -314,12 +313,12 @@ namespace DalveLio.Core
             // The beta lookup runs second, so when both the stable and the beta app are in the
             // list, the beta public name is the one kept.
             var foundChromaApp = apps.FirstOrDefault(p => p.AppInternalName.ToLower() == IxtelinAppNamesConst.Chroma.ToLower());
-            if (foundChromaApp != null)
+            if (foundChromaApp?.Metadata != null)
             {
                 chromaAppPublicName = foundChromaApp.Metadata.AppPublicName;
             }
             var foundChromaBetaApp = apps.FirstOrDefault(p => p.AppInternalName.ToLower() == IxtelinAppNamesConst.ChromaBeta.ToLower());
-            if (foundChromaBetaApp != null)
+            if (foundChromaBetaApp?.Metadata != null)
             {
                 chromaAppPublicName = foundChromaBetaApp.Metadata.AppPublicName;
             }
@@ -347,7 +346,7 @@ namespace DalveLio.Core
                 isBeta: isBeta, betaTag: betaTag,
                 locale: "en-US",
                 cancellationToken: default,
-                isUninstall: false);
+                isUninstall: isUninstall);
             // Every missing link (no apps, no promoter, no promotion list) returns an empty
             // dictionary, never null.
             if (manifestData.IxtelinServerApps == null)
@@ -636,7 +635,7 @@ namespace DalveLio.Core
         /// Checks the registry first and throws if the app is missing. The manifest is read
         /// offline, and a failed lookup still leaves the uninstall to go ahead.
         /// </summary>
-        public async void Uninstall(string name, bool isSilent = false)
+        public async Task Uninstall(string name, bool isSilent = false)
         {
             var installedApp = _installedRegistry.GetApp(name);
             if (installedApp == null)
@@ -654,7 +653,7 @@ namespace DalveLio.Core
                 _logger?.LogWarning(ex, $"The manifest for the app '{name}' was not found.");
                 // continue to uninstall even the server manifest is not found/changed
             }
-            _appInstaller.Uninstall(serverApp, installedApp, isSilent: isSilent);
+            await _appInstaller.Uninstall(serverApp, installedApp, isSilent: isSilent);
         }
 
         public void Pause(string name)
@@ -743,9 +742,9 @@ namespace DalveLio.Core
         }
 
         /// <summary>
-        /// An endpoint config file, if one is present, is read first. The first file name is
-        /// preferred over the second. The XML is read with DTDs prohibited and no resolver, and a
-        /// read or parse error is only logged.
+        /// An endpoint config file, if one is present, is read first and, when it parses, is the
+        /// configuration used. The first file name is preferred over the second. The XML is read
+        /// with DTDs prohibited and no resolver, and a read or parse error is only logged.
         /// </summary>
         public InstallerConfiguration GetInstallConfig(bool isStaging, string epEndpoint, string epHash)
         {
@@ -768,6 +767,7 @@ namespace DalveLio.Core
                     using StringReader reader = new StringReader(xmlString);
                     using XmlReader xmlReader = XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
                     installerConfiguration = (InstallerConfiguration)serializer.Deserialize(xmlReader);
+                    return installerConfiguration;
                 }
                 catch (Exception e)
                 {

@@ -39,7 +39,7 @@ namespace DalveLio.Core
         Task UpdateAsync(string name);
         Task RepairAsync(string name, bool isOfflineMode = false);
         Task InstallWithUninstallAsync(Queue<string> namesTobeUninstalled, string nameToBeInstalled, bool isOfflineMode = false, string epName = null, string epHash = null, bool isSilent = false);
-        void Uninstall(string name, bool isSilent = false);
+        Task Uninstall(string name, bool isSilent = false);
         void Pause(string name);
         void Resume(string name);
         void Cancel(string name);

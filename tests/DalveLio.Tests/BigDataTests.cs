@@ -49,6 +49,17 @@ namespace DalveLio.Tests
             Assert.NotEqual(sent[0].GetProperty("EventID").GetString(), sent[1].GetProperty("EventID").GetString());
         }
 
+        // Each send renews the credential on a new client, while the others still send.
+        [Fact]
+        public async Task SendsAtOnceEachLand()
+        {
+            var client = CreateClient();
+
+            await Task.WhenAll(Enumerable.Range(0, 4).Select(i => client.SendDataAsync("RZR_together", 0, "Install", "Start" + i, "NoDevice")));
+
+            Assert.Equal(4, Events("RZR_together").Length);
+        }
+
         [Fact]
         public async Task BatchLandsEveryItem()
         {

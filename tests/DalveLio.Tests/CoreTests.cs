@@ -282,7 +282,7 @@ namespace DalveLio.Tests
             var removed = Next<InstalledAppRemovedArgs>(h => core.InstalledAppRemoved += h);
             var uninstalled = Next<AppUninstalledArgs>(h => core.AppUninstalled += h);
 
-            core.Uninstall("Chroma");
+            await core.Uninstall("Chroma");
 
             Assert.Equal(InstallStatus.Uninstalled, (await uninstalled).App.InstallStatus);
             Assert.Equal("Chroma", (await removed).App.InternalName);
@@ -290,46 +290,46 @@ namespace DalveLio.Tests
             Assert.False(Directory.Exists(folder));
         }
 
-        /// <summary>
-        /// Uninstall is async void: its exception goes to the synchronization context it started on.
-        /// </summary>
-        private class CatchingContext : SynchronizationContext
-        {
-            public Exception Error { get; private set; }
-
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                try
-                {
-                    d(state);
-                }
-                catch (Exception ex)
-                {
-                    Error = ex;
-                }
-            }
-        }
-
         [Fact]
-        public void UninstallOrLaunchOfAnAppNotInstalledThrows()
+        public async Task UninstallOrLaunchOfAnAppNotInstalledThrows()
         {
             var core = NewCore();
 
             Assert.Equal("The app Nope is not installed.", Assert.Throws<ApplicationException>(() => core.Launch("Nope")).Message);
+            Assert.Equal("The app Nope is not installed.", (await Assert.ThrowsAsync<ApplicationException>(() => core.Uninstall("Nope"))).Message);
+        }
 
-            var context = new CatchingContext();
-            var previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(context);
+        /// <summary>
+        /// A catalogue at endpoint "other": the sample manifest with the given change.
+        /// </summary>
+        private void ServeOtherCatalogue(string from, string to)
+        {
+            File.WriteAllText(Path.Combine(_server.DataPath, "discovery", "other.json"), """{ "data": { "manifest_id": "other" } }""");
+            File.WriteAllText(Path.Combine(_server.DataPath, "manifests", "other.json"),
+                File.ReadAllText(Path.Combine(_server.DataPath, "manifests", "catalogue.json")).Replace(from, to));
+        }
+
+        [Fact]
+        public async Task EndpointConfigFileChoosesTheCatalogue()
+        {
+            ServeOtherCatalogue("stand-in catalogue", "other catalogue");
+            File.WriteAllText(Config.EndpointConfigFile, $"""
+                <InstallerConfiguration>
+                  <DiscoveryServerRoot>{CoreServerFixture.FixedUrl}</DiscoveryServerRoot>
+                  <ManifestServerRoot>{CoreServerFixture.FixedUrl}</ManifestServerRoot>
+                  <DiscoveryEndpointName>other</DiscoveryEndpointName>
+                </InstallerConfiguration>
+                """);
             try
             {
-                core.Uninstall("Nope");
+                var apps = await NewCore().GetServerAppsAsync(null);
+
+                Assert.Equal("Ixtelin Synapse sample app of the other catalogue.", apps[0].Metadata.AppFullDescription);
             }
             finally
             {
-                SynchronizationContext.SetSynchronizationContext(previous);
+                File.Delete(Config.EndpointConfigFile);
             }
-
-            Assert.Equal("The app Nope is not installed.", Assert.IsType<ApplicationException>(context.Error).Message);
         }
     }
 }

@@ -89,10 +89,12 @@ namespace DalveLio.Core.Bigdata
             var response = await _httpClient.SendAsync(NewRequest());
             if (!response.IsSuccessStatusCode)
             {
+                response.Dispose();
                 await Task.Delay(TimeSpan.FromSeconds(2));
                 response = await _httpClient.SendAsync(NewRequest());
                 if (!response.IsSuccessStatusCode)
                 {
+                    response.Dispose();
                     await Task.Delay(TimeSpan.FromSeconds(2));
                     response = await _httpClient.SendAsync(NewRequest());
                 }

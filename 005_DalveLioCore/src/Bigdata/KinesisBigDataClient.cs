@@ -23,6 +23,7 @@ namespace DalveLio.Core.Bigdata
         private const string NoAuthUUID = "RZR_0000000000000000000000000000";
         private readonly object _lockObj = new object();
         private AmazonKinesisClient _client;
+        private readonly List<AmazonKinesisClient> _replacedClients = new List<AmazonKinesisClient>();
         private readonly string _appVersion;
         private readonly IIxtelinBigDataCredentialProvider _credProvider;
         private readonly CancellationTokenSource _releaseCts = new CancellationTokenSource();
@@ -194,6 +195,7 @@ namespace DalveLio.Core.Bigdata
                 _releaseCts.Cancel();
                 _releaseCts.Dispose();
                 _client?.Dispose();
+                _replacedClients.ForEach(client => client.Dispose());
                 (_credProvider as IDisposable)?.Dispose();
             }
         }
@@ -205,10 +207,11 @@ namespace DalveLio.Core.Bigdata
         {
             lock (_lockObj)
             {
-                // A renewed credential makes the existing client obsolete, so it is replaced.
+                // A renewed credential makes the existing client obsolete, so it is replaced. Another
+                // send may still be using it, so it is disposed only with this object.
                 if (_client != null & hasChanged)
                 {
-                    _client.Dispose();
+                    _replacedClients.Add(_client);
                     _client = null;
                 }
 

@@ -40,6 +40,7 @@ namespace DalveLio.Core.Common
                 else
                 {
                     registryHive = RegistryHive.LocalMachine;
+                    newRegistryKey = registryKey;
                 }
             }
             else
@@ -74,18 +75,22 @@ namespace DalveLio.Core.Common
 
                 // The open needs full control, so a key the caller cannot fully control throws
                 // here and yields false.
-                if (registry.OpenSubKey(registryKey, RegistryKeyPermissionCheck.ReadWriteSubTree,
-                RegistryRights.FullControl) == null)
+                RegistryKey subKey = registry.OpenSubKey(registryKey, RegistryKeyPermissionCheck.ReadWriteSubTree,
+                RegistryRights.FullControl);
+                if (subKey == null)
                 {
                     isDeleted = true;
                 }
                 else
                 {
+                    subKey.Dispose();
                     // DeleteSubKey removes only a key without subkeys; a key with children throws
                     // and yields false.
                     registry.DeleteSubKey(registryKey);
                     isDeleted = true;
                 }
+
+                registry.Dispose();
             }
             catch
             {
@@ -125,8 +130,11 @@ namespace DalveLio.Core.Common
                 if (subKey != null)
                 {
                     subKey.SetValue(registryName, registryValue);
+                    subKey.Dispose();
                     isWriteSuccessful = true;
                 }
+
+                registry.Dispose();
             }
             catch
             {

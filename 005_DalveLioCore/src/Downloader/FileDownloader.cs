@@ -37,7 +37,7 @@ namespace DalveLio.Core.Downloader
                 };
                 // Only the HEAD response's Content-Length is read. Its status code is not checked,
                 // so a failed HEAD simply leads to a full GET.
-                var headResponseMessage = await httpClient.SendAsync(headRequetMessage);
+                using var headResponseMessage = await httpClient.SendAsync(headRequetMessage);
                 if (File.Exists(targetPath))
                 {
                     if (new FileInfo(targetPath).Length == headResponseMessage.Content.Headers.ContentLength)
@@ -50,7 +50,7 @@ namespace DalveLio.Core.Downloader
                 var getRequestMessage = new HttpRequestMessage();
                 getRequestMessage.RequestUri = new Uri(url.Trim());
                 getRequestMessage.Method = HttpMethod.Get;
-                var responseMessage = await httpClient.SendAsync(getRequestMessage);
+                using var responseMessage = await httpClient.SendAsync(getRequestMessage);
                 if (responseMessage == null || !responseMessage.IsSuccessStatusCode)
                 {
                     var responseMessageStatus = responseMessage?.StatusCode.ToString() ?? string.Empty;
@@ -111,7 +111,7 @@ namespace DalveLio.Core.Downloader
                     }
                 }
 
-                var headResponseMessage = await httpClient.SendAsync(headRequetMessage);
+                using var headResponseMessage = await httpClient.SendAsync(headRequetMessage);
                 if (File.Exists(targetPath))
                 {
                     if (new FileInfo(targetPath).Length == headResponseMessage.Content.Headers.ContentLength)
@@ -134,7 +134,7 @@ namespace DalveLio.Core.Downloader
                         getRequestMessage.Headers.Add("x-rzr-endpoint", specialEndpoint.Trim());
                     }
                 }
-                var responseMessage = await httpClient.SendAsync(getRequestMessage);
+                using var responseMessage = await httpClient.SendAsync(getRequestMessage);
                 if (responseMessage == null || !responseMessage.IsSuccessStatusCode)
                 {
                     var responseMessageStatus = responseMessage?.StatusCode.ToString() ?? string.Empty;
@@ -247,9 +247,9 @@ namespace DalveLio.Core.Downloader
             };
 
             NetworkHelper.NetworkAvailabilityChanged += networkChangedHandler;
-            // The registration is never disposed. It can fire after tcs has been disposed, and the
-            // empty catch absorbs the resulting ObjectDisposedException.
-            ct.Register(() =>
+            // The registration is disposed when this call ends. It can fire after tcs has been
+            // disposed, and the empty catch absorbs the resulting ObjectDisposedException.
+            using var ctRegistration = ct.Register(() =>
             {
                 try
                 {
@@ -382,7 +382,7 @@ namespace DalveLio.Core.Downloader
 
                         using (var httpStream = await res.Content.ReadAsStreamAsync())
                         {
-                            _ = Task.Run(async () =>
+                            var readLoop = Task.Run(async () =>
                             {
                                 do
                                 {
@@ -427,15 +427,26 @@ namespace DalveLio.Core.Downloader
                                 }
                             });
 
-                            await readTcs.Task;
+                            try
+                            {
+                                await readTcs.Task;
+                            }
+                            finally
+                            {
+                                // A cancelled await ends at once. Closing the HTTP stream ends a
+                                // read still under way, and the file is closed only after the read
+                                // loop has stopped writing to it.
+                                httpStream.Dispose();
+                                await Task.WhenAny(readLoop);
+                            }
                         }
                     }
                 }
             }
 
-            // Reached only after every byte was read. File.Move throws if savePath already exists,
-            // and the .etag file is left in place.
-            File.Move(tmpPath, savePath);
+            // Reached only after every byte was read. A file already at savePath is replaced, and
+            // the .etag file is left in place.
+            File.Move(tmpPath, savePath, true);
             // The final report always shows completion, or 1 of 1 when the size was never known.
             progressChanged?.Invoke(new FileDownloadProgressEventArgs(totalSize ?? 1, totalSize ?? 1));
         }

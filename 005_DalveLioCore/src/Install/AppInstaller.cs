@@ -508,6 +508,8 @@ namespace DalveLio.Core.Install
 
                         if (item == null || item.LocalApp == null)
                         {
+                            // Cleared under the lock, so an app queued from now on starts a new round.
+                            Volatile.Write(ref _isProcessingDownload, 0);
                             break;
                         }
 
@@ -647,6 +649,8 @@ namespace DalveLio.Core.Install
 
                         if (item == null)
                         {
+                            // Cleared under the lock, so an app queued from now on starts a new round.
+                            Volatile.Write(ref _isProcessingInstallAndUninstall, 0);
                             break;
                         }
 

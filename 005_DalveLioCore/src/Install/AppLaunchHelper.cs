@@ -232,7 +232,7 @@ namespace DalveLio.Core.Install
                     logger?.LogDebug($"Running as System, so impersonating");
 
                     // Impersonation lasts only for this block. CreateProcessAsUser below takes the
-                    // impersonated user's token, so the child runs as that user, not SYSTEM.
+                    // user's primary token, so the child runs as that user, not SYSTEM.
                     using (OsLoginUserImpersonator osLoginUserObj = new OsLoginUserImpersonator(-1))
                     {
                         using (WindowsIdentity impersonatedIdentity = WindowsIdentity.GetCurrent())
@@ -251,7 +251,8 @@ namespace DalveLio.Core.Install
                             sInfo.cb = Marshal.SizeOf(sInfo);
                             // Targets the interactive desktop so the window appears in the user's
                             // session rather than on the service's hidden desktop.
-                            sInfo.lpDesktop = (char*)(void*)Marshal.StringToHGlobalUni("winsta0\\default");
+                            IntPtr desktop = Marshal.StringToHGlobalUni("winsta0\\default");
+                            sInfo.lpDesktop = (char*)(void*)desktop;
 
                             if (isHiddenWindow)
                             {
@@ -262,9 +263,9 @@ namespace DalveLio.Core.Install
 
                             PROCESS_INFORMATION procInfo = new PROCESS_INFORMATION();
                             bool success = CreateProcessAsUser(
-                                impersonatedIdentity.Token,
+                                osLoginUserObj.UserToken,
                                 null,
-                                string.IsNullOrEmpty(arguments) ? explorerExe : explorerExe + " " + arguments,
+                                string.IsNullOrEmpty(arguments) ? explorerExe : explorerExe + " \"" + tempPathForBat + "\"",
                                 pSec,
                                 tSec,
                                 false,
@@ -273,6 +274,7 @@ namespace DalveLio.Core.Install
                                 workingDirectory,
                                 ref sInfo,
                                 out procInfo);
+                            Marshal.FreeHGlobal(desktop);
 
                             // The batch file is removed 5 s later so the started process has time
                             // to open it first.
@@ -317,17 +319,20 @@ namespace DalveLio.Core.Install
                                     logger?.LogDebug("Error occured when trying to stop the CMD process to start up the application");
                                 }
                             }
+
+                            CloseHandle(procInfo.hThread);
+                            CloseHandle(procInfo.hProcess);
                         }
                     }
                 }
                 else
                 {
-                    var explorerProc = new Process();
+                    using var explorerProc = new Process();
                     explorerProc.StartInfo.WorkingDirectory = workingDirectory;
                     explorerProc.StartInfo.FileName = "cmd.exe";
                     // START /MIN hands the work to a minimized Explorer, so the cmd.exe started
                     // here can be killed without ending what it launched.
-                    explorerProc.StartInfo.Arguments = string.IsNullOrEmpty(tempPathForBat) ? explorerExeWindowsPath : "START /MIN " + explorerExe + " /C \"" + tempPathForBat + "\"";
+                    explorerProc.StartInfo.Arguments = !isTemporaryBatchFile ? "/C " + explorerExeWindowsPath : "/C START /MIN " + explorerExe + " \"" + tempPathForBat + "\"";
                     explorerProc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     explorerProc.StartInfo.CreateNoWindow = true;
                     explorerProc.StartInfo.UseShellExecute = false;
@@ -367,7 +372,7 @@ namespace DalveLio.Core.Install
         private static string GetShortcut(string targetPath, string args, string logonUserName, out bool createdTemporaryShortcut)
         {
             createdTemporaryShortcut = false;
-            if (!Uri.TryCreate(targetPath, UriKind.RelativeOrAbsolute, out Uri pathUri))
+            if (!Uri.TryCreate(targetPath, UriKind.Absolute, out Uri pathUri))
             {
                 return string.Empty;
             }

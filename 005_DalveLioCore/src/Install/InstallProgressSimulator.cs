@@ -6,6 +6,7 @@ namespace DalveLio.Core.Install
     {
         private readonly Action<double> _progressChangedAction;
         private readonly System.Threading.CancellationTokenSource _CTS;
+        private readonly object _lock = new object();
 
         public InstallProgressSimulator(Action<double> progressChangedAction)
         {
@@ -53,14 +54,27 @@ namespace DalveLio.Core.Install
                     // roughly 13.5 s at 300 ms.
                     currentProgress += progressStep;
 
-                    _progressChangedAction?.Invoke(currentProgress);
+                    lock (_lock)
+                    {
+                        // Checked again under the lock, so no value follows the 1.0 of Complete.
+                        if (this._CTS.IsCancellationRequested)
+                        {
+                            break;
+                        }
+
+                        _progressChangedAction?.Invoke(currentProgress);
+                    }
                 }
             });
         }
 
         public void Complete()
         {
-            this._CTS.Cancel();
+            lock (_lock)
+            {
+                this._CTS.Cancel();
+            }
+
             this._progressChangedAction?.Invoke(1.0);
         }
 

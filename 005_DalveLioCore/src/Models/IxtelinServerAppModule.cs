@@ -97,7 +97,7 @@ namespace DalveLio.Core.Models
 		[JsonPropertyName("uninstall_parameters")]
 		public string UninstallParameters { get; set; } = string.Empty;
 
-		[JsonPropertyName("UninstallParametersRegistryKey")]
+		[JsonPropertyName("uninstall_parameters_registry_key")]
 		public string UninstallParametersRegistryKey { get; set; } = string.Empty;
 
 		[JsonPropertyName("uninstall_parameters_registry_value")]

@@ -17,6 +17,11 @@ namespace DalveLio.Core.Security
         private IntPtr _userToken = IntPtr.Zero;
         private IntPtr _impersonationToken = IntPtr.Zero;
 
+        /// <summary>
+        /// The user's primary token, as a process created for the user needs it.
+        /// </summary>
+        public IntPtr UserToken => _userToken;
+
         /// <param name="sessionId">The session of the user; -1 for the active console session.</param>
         public OsLoginUserImpersonator(int sessionId)
         {

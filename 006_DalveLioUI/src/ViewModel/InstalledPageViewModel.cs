@@ -153,7 +153,7 @@ public class InstalledPageViewModel : ObservableRecipient
         {
             if (await popupService.ShowUninstallFeedbackAsync(new List<IxtelinServerApp> { app.ServerApp }))
             {
-                installerHub.Uninstall(app.ServerApp.AppInternalName);
+                await installerHub.Uninstall(app.ServerApp.AppInternalName);
             }
         }
         catch (Exception ex)

@@ -62,7 +62,7 @@ namespace DalveLio.Hub
         Task InstallWithUninstallAsync(Queue<string> nameTobeUninstalled, string nameToBeInstalled, bool isOfflineMode = false, string epName = null, string epHash = null, bool isSilent = false);
         Task UpdateAsync(string name);
         Task RepairAsync(string name, bool isOfflineMode = false);
-        void Uninstall(string name, bool isSilent = false);
+        Task Uninstall(string name, bool isSilent = false);
         void Pause(string name);
         void Resume(string name);
         void Cancel(string name);

@@ -661,9 +661,9 @@ public class InstallerHub : IInstallerHub
     /// Uninstall the specified application name.
     /// </summary>
     /// <param name="name">The name.</param>
-    public void Uninstall(string name, bool isSilent = false)
+    public Task Uninstall(string name, bool isSilent = false)
     {
-        _installerCore.Uninstall(name, isSilent);
+        return _installerCore.Uninstall(name, isSilent);
     }
 
     /// <summary>
