@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,6 +13,7 @@ using DalveLio.Core;
 using DalveLio.Core.Common;
 using DalveLio.Core.Events;
 using DalveLio.Core.Models;
+using DalveLio.Hub;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -330,6 +332,25 @@ namespace DalveLio.Tests
             {
                 File.Delete(Config.EndpointConfigFile);
             }
+        }
+
+        // As the hub reads the catalogue for the start: each alias leads to one app, the first
+        // that declares it, whatever its letter case.
+        [Fact]
+        public async Task HubCatalogueKeepsASharedAliasForTheFirstApp()
+        {
+            ServeOtherCatalogue("\"ixtelinlumen\"", "\"ixtelinlumen\", \"IxtelinAnne\"");
+            var options = new StartupOption { AppInternalName = "ixtelinanne", Name = string.Empty };
+            var hub = (InstallerHub)RuntimeHelpers.GetUninitializedObject(typeof(InstallerHub));
+            foreach (var (field, value) in new (string, object)[] { ("log", NullLogger.Instance), ("_installerCore", NewCore()), ("startupOptions", options) })
+            {
+                typeof(InstallerHub).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(hub, value);
+            }
+
+            var apps = await hub.GetServerAppsAsync(new StartupOption { EndPointName = "other" });
+
+            Assert.Equal(3, apps.Count);
+            Assert.Equal("anne", options.AppInternalName);
         }
     }
 }

@@ -107,6 +107,8 @@ namespace DalveLio.Tests
             Assert.Equal(IxtelinEventPromoteMethod.PromoCard, BigDataHelper.GetPromoteMethod("CardApp", "anne"));
             Assert.Equal(IxtelinEventPromoteMethod.PromoPopup, BigDataHelper.GetPromoteMethod("popupapp", "anne"));
             Assert.Equal(IxtelinEventPromoteMethod.GeneralMethod2, BigDataHelper.GetPromoteMethod("otherapp", "anne"));
+            // An installed app without an internal name.
+            Assert.Equal(IxtelinEventPromoteMethod.GeneralMethod2, BigDataHelper.GetPromoteMethod(null, "anne"));
         }
     }
 }

@@ -244,17 +244,16 @@ namespace DalveLio.Hub
                 return IxtelinEventPromoteMethod.IxtelinCentralManually;
             }
 
-            // Throws NullReferenceException when appInternalName is null and primaryAppName is not
-            // empty.
-            if (appInternalName.ToLower() == primaryAppName.ToLower())
+            // A null appInternalName matches none of the cases below.
+            if (appInternalName?.ToLower() == primaryAppName.ToLower())
             {
                 return IxtelinEventPromoteMethod.DirectlyDownload;
             }
-            else if (IsFromPromoCard(appInternalName.ToLower()))
+            else if (IsFromPromoCard(appInternalName?.ToLower()))
             {
                 return IxtelinEventPromoteMethod.PromoCard;
             }
-            else if (IsFromPromoPopup(appInternalName.ToLower()))
+            else if (IsFromPromoPopup(appInternalName?.ToLower()))
             {
                 return IxtelinEventPromoteMethod.PromoPopup;
             }

@@ -245,7 +245,7 @@ public class InstallerHub : IInstallerHub
     private async void _installerCore_AppInstalled(object sender, AppInstalledArgs e)
     {
         // only send bigdata event when it is in install scenario.
-        var promoteMethod = BigDataHelper.GetPromoteMethod(e.App.InternalName.ToLower(), startupOptions.AppInternalName);
+        var promoteMethod = BigDataHelper.GetPromoteMethod(e.App.InternalName?.ToLower(), startupOptions.AppInternalName);
         if (e.IsInstall)
         {
             if (e.App.InternalName != null)
@@ -521,17 +521,17 @@ public class InstallerHub : IInstallerHub
             startupOption.BetaTag,
             culture,
             cancellationToken);
-        // Builds an alias-to-app map from server manifests. Add throws if two apps, or one app
-        // twice, declare the same alias.
+        // Builds an alias-to-app map from server manifests. Where two apps, or one app twice,
+        // declare the same alias in any letter case, the first one keeps it.
         var aliasMapping = serverList.Where(p => p.Metadata != null).Select(p => new { p.AppInternalName, p.Metadata.Allias })
             .ToList();
 
-        var mapAliasList = new Dictionary<string, string>();
+        var mapAliasList = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var mapping in aliasMapping)
         {
             foreach (var alias in mapping.Allias.ToList())
             {
-                mapAliasList.Add(alias, mapping.AppInternalName.ToString());
+                mapAliasList.TryAdd(alias, mapping.AppInternalName.ToString());
             }
         }
         // Replaces the shared alias table, then re-derives startupOptions.AppInternalName from it.
@@ -792,7 +792,7 @@ public class InstallerHub : IInstallerHub
     {
         log.LogInformation("Start register app {0}:{1} to Central", appInternalName, appVersion);
         if(startupOptions.IsSilent)
-            await Task.Run(() => updateUtil.RegisterProduct(appInternalName, new Version(appVersion)).ConfigureAwait(false));
+            await Task.Run(() => updateUtil.RegisterProduct(appInternalName, new Version(appVersion))).ConfigureAwait(false);
         else
             await Task.Run(() => updateUtil.RegisterProduct(appInternalName, new Version(appVersion)));
 

@@ -22,6 +22,8 @@ namespace DalveLio.Hub.Security
                 // rules cannot be removed directly, so this must run before the removal loop.
                 dSecurity.SetAccessRuleProtection(true, true);
                 dInfo.SetAccessControl(dSecurity);
+                // Read back, so the copied rules are explicit in memory and can be removed below.
+                dSecurity = dInfo.GetAccessControl();
 
 
                 // Matches on the Users SID value, not the name, so the match works in any OS
