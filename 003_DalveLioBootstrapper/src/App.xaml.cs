@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using PInvoke;
 using Ixtelin.Analytics;
 using DalveLio.Core.Events;
@@ -47,9 +48,9 @@ namespace DalveLio.Bootstrapper
 
         public App()
         {
-            // The logger is created first so that every later step can log. It is null if file
-            // logging could not start, which is why some calls use log?.
-            log = LogUtil.SetupLogger();
+            // The logger is created first so that every later step can log. If file logging could
+            // not start, a logger that writes nothing takes its place.
+            log = LogUtil.SetupLogger() ?? NullLogger.Instance;
             // Analytics must exist before the exception handlers are attached, because
             // HandleException reports through ra.
             ra = LogUtil.SetupAnalytics();
@@ -72,7 +73,7 @@ namespace DalveLio.Bootstrapper
             {
 
                 // Any failure while parsing the switches is logged here, and startup goes on with
-                // whatever options were produced.
+                // whatever options were produced, or as if no switches were given.
                 var configBuilder = new ConfigurationBuilder();
 
                 IConfigurationRoot configurationRoot = configBuilder
@@ -85,11 +86,15 @@ namespace DalveLio.Bootstrapper
             catch (Exception ex)
             {
                 log?.LogError(ex.ToString());
+                startupOptions ??= StartupOptionUtil.ParseStartupOptions(new ConfigurationBuilder().Build(), log);
             }
 
             // Uninstall runs skip the single-instance check, so an uninstall can start while
             // another copy is open.
-            AvoidMultipleInstance(startupOptions.IsUninstall);
+            if (!AvoidMultipleInstance(startupOptions.IsUninstall))
+            {
+                return;
+            }
 
             // Silent mode creates no window. DoSilentTask shuts the application down itself when
             // it finishes.
@@ -158,11 +163,14 @@ namespace DalveLio.Bootstrapper
             ra.SendDiagnosticsReportAsync(exception, DiagnosticsReportTypes.Critical);
         }
 
-        void AvoidMultipleInstance(bool isFromUninstall)
+        /// <summary>
+        /// Returns false when another copy already runs; this one is then shutting down.
+        /// </summary>
+        bool AvoidMultipleInstance(bool isFromUninstall)
         {
             if (isFromUninstall)
             {
-                return;
+                return true;
             }
 
             // isNew is true only for the process that created the name. Without a Global\ prefix,
@@ -177,6 +185,8 @@ namespace DalveLio.Bootstrapper
                 log.LogError("Already running, exit");
                 Current.Shutdown();
             }
+
+            return isNew;
         }
 
         /// <summary>
