@@ -276,7 +276,8 @@ public class IxtelinCircularProgressBar : ProgressBar
     #region Angle/Value Converter
 
     /// <summary>
-    /// Maps Value to degrees. Example: Value 30 with Minimum 0 and Maximum 120 gives 0.25, so 90°.
+    /// Maps Value to degrees. Example: Value 30 with Minimum 0 and Maximum 120 gives 0.25, so 90°;
+    /// Value 100 with Minimum 50 and Maximum 150 gives 0.5, so 180°.
     /// </summary>
     protected void RefreshAngle()
     {
@@ -292,7 +293,7 @@ public class IxtelinCircularProgressBar : ProgressBar
             return;
         }
 
-        var valueAbsolute = Math.Abs(Value);
+        var valueAbsolute = Math.Abs(Value - Minimum);
         // Capped at 1, so Angle never exceeds 360.
         var percentage = Math.Min(1, valueAbsolute / valueRange);
 

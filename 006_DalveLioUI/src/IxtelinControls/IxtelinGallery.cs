@@ -199,9 +199,9 @@ public class IxtelinGallery : ItemsControl
 
     private void _partScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
     {
-        // Only extent or viewport width changes re-query the commands here; offset changes are
-        // handled when the animation ends.
-        if (e.ExtentWidthChange != 0 || e.ViewportWidthChange != 0)
+        // Extent, viewport width and offset changes re-query the commands, so a scroll by the
+        // mouse wheel or the scrollbar updates the buttons too.
+        if (e.ExtentWidthChange != 0 || e.ViewportWidthChange != 0 || e.HorizontalChange != 0)
         {
             _scrollToPreviousCommand?.NotifyCanExecuteChanged();
             _scrollToNextCommand?.NotifyCanExecuteChanged();
@@ -288,6 +288,9 @@ public class IxtelinGallery : ItemsControl
             // Animate
             var storyboard = new Storyboard();
             var doubleAnimation = new DoubleAnimationUsingKeyFrames();
+            // Starts from where the viewer is now, which a manual scroll may have moved since the
+            // last animation.
+            doubleAnimation.KeyFrames.Add(new DiscreteDoubleKeyFrame(viewer.HorizontalOffset, TimeSpan.Zero));
             var easingDoubleKeyFrame = new EasingDoubleKeyFrame(finalOffset, TimeSpan.FromSeconds(0.25))
             {
                 EasingFunction = new CircleEase()
@@ -300,8 +303,7 @@ public class IxtelinGallery : ItemsControl
             storyboard.Children.Add(doubleAnimation);
 
             // Blocks further scroll requests until the storyboard reports Completed. Button states
-            // are re-queried only afterwards, because ScrollChanged does not do so for offset
-            // changes.
+            // are re-queried afterwards as well, once _isScrolling is cleared.
             _isScrolling = true;
             await DoScrollAnimationAsync(storyboard);
             _isScrolling = false;

@@ -13,5 +13,13 @@ namespace DalveLio.UI.IxtelinControls
                 typeof(IxtelinMenuItem),
                 new FrameworkPropertyMetadata(typeof(IxtelinMenuItem)));
         }
+
+        /// <summary>
+        /// Submenu items get IxtelinMenuItem containers, as the ItemContainerStyle attribute declares.
+        /// </summary>
+        protected override DependencyObject GetContainerForItemOverride()
+        {
+            return new IxtelinMenuItem();
+        }
     }
 }

@@ -73,12 +73,12 @@ public class ToastNotificationHelper
                 toastTitleKey = "Toast_Notification_Server_Unavailable_Title";
                 toastContentKey = "Toast_Notification_Server_Unavailable_Message";
                 primaryButton = new ToastButton();
-                primaryButton.SetContent(LanguageService.GetText("Toast_Notification_Unknown_Error_Retry_Button_Text"));
+                primaryButton.SetContent(LanguageService.GetText("Toast_Notification_Server_Unavailable_Retry_Button_Text"));
                 primaryButton.AddArgument(DalveLioToastActionType.NetworkRetry.ToString(), appInternalName);
                 primaryButton.SetBackgroundActivation();
 
                 secondaryButton = new ToastButton();
-                secondaryButton.SetContent(LanguageService.GetText("Toast_Notification_Unknown_Error_Close_Button_Text"));
+                secondaryButton.SetContent(LanguageService.GetText("Toast_Notification_Server_Unavailable_Cancel_Button_Text"));
                 secondaryButton.AddArgument(DalveLioToastActionType.NetworkCancelInstall.ToString(), appInternalName);
                 secondaryButton.SetBackgroundActivation();
                 break;
@@ -87,12 +87,12 @@ public class ToastNotificationHelper
                 toastTitleKey = "Toast_Notification_Unknown_Error_Title";
                 toastContentKey = "Toast_Notification_Unknown_Error_Message";
                 primaryButton = new ToastButton();
-                primaryButton.SetContent(LanguageService.GetText("Toast_Notification_Server_Unavailable_Retry_Button_Text"));
+                primaryButton.SetContent(LanguageService.GetText("Toast_Notification_Unknown_Error_Retry_Button_Text"));
                 primaryButton.AddArgument(DalveLioToastActionType.UnknownRetry.ToString(), appInternalName);
                 primaryButton.SetBackgroundActivation();
 
                 secondaryButton = new ToastButton();
-                secondaryButton.SetContent(LanguageService.GetText("Toast_Notification_Server_Unavailable_Cancel_Button_Text"));
+                secondaryButton.SetContent(LanguageService.GetText("Toast_Notification_Unknown_Error_Close_Button_Text"));
                 secondaryButton.AddArgument(DalveLioToastActionType.UnknownClose.ToString(), appInternalName);
                 secondaryButton.SetBackgroundActivation();
                 break;

@@ -108,7 +108,7 @@ namespace DalveLio.UI.View
             new PropertyMetadata(ErrorMessage2_Changed));
 
         public static readonly DependencyProperty ErrorMessageErrorCodeProperty = DependencyProperty.Register(
-            "ErrorMessageErrorCdoe",
+            nameof(ErrorMessageErrorCode),
             typeof(string),
             typeof(PopupErrorUserControl),
             new PropertyMetadata(ErrorMessageErrorCdoe_Changed));

@@ -1470,6 +1470,12 @@ namespace DalveLio.UI.ViewModel
                 }
             }
 
+            // A promotion already shown during this setup is not shown again.
+            if (promoteApps.Count == 0)
+            {
+                return false;
+            }
+
             string appPublicName = promoteAppName;
 
             // The public name comes from the server mapping first, then the local mapping. If
@@ -1508,7 +1514,7 @@ namespace DalveLio.UI.ViewModel
                 }
                 else
                 {
-                    _logger?.LogInformation($"promoApp.AppTotalSize:{promoteServerApp.AppTotalSize}");
+                    _logger?.LogInformation($"promoApp.AppTotalSize:{promoteServerApp?.AppTotalSize}");
 
                     SendBigData(IxtelinEventCategory.CrossPromote, IxtelinEventAction.PopClick, IxtelinEventPromoteMethod.Active, promoteAppName);
                     SendBigData(IxtelinEventCategory.Install, IxtelinEventAction.Start, IxtelinEventPromoteMethod.Active, promoteAppName);
