@@ -1,3 +1,4 @@
+// The outside PInvoke library's generated assembly info, compiled into this stand-in.
 using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics.CodeAnalysis;
