@@ -27,7 +27,7 @@ namespace DalveLio.Core
 
         string InstallFolder { get; set; }
 
-        Task<List<IxtelinServerApp>> GetServerAppsAsync(IxtelinAnalytics ra, bool isOfflineMode = false, string epName = null, string epHash = null, bool isStaging = false, bool isBeta = false, string betaTag = "", string locale = "en-US", CancellationToken cancellationToken = default, bool isUninstall = false);
+        Task<List<IxtelinServerApp>> GetServerAppsAsync(IxtelinAnalytics analytics, bool isOfflineMode = false, string epName = null, string epHash = null, bool isStaging = false, bool isBeta = false, string betaTag = "", string locale = "en-US", CancellationToken cancellationToken = default, bool isUninstall = false);
         Task<Dictionary<int, IxtelinServerAppPromotionMaterial>> GetPromotionAppsAsync(string promoterAppInternalName, bool isOfflineMode = false, bool isUninstall = false, bool isBeta = false, string betaTag = "");
         List<IxtelinLocalApp> GetInstalledApps();
         List<IxtelinLocalApp> GetInstallingApps();
