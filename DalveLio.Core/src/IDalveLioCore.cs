@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 namespace DalveLio.Core
 {
     /// <summary>
-    /// What the hub calls for every job: the catalogue, the install queue, the installed apps,
+    /// What the hub calls: the catalogue, the install queue, the installed apps,
     /// launch, device info, stat data and the detect manager.
     /// </summary>
     public interface IDalveLioCore
