@@ -52,8 +52,8 @@ namespace DalveLio.Core.Install
         /// </summary>
         /// <param name="path">target.</param>
         /// <param name="args">target args.</param>
-        /// <param name="_logger">Logger instance</param>
-        public static void StartProcessOnOsLoginUserWithoutElevated(string path, string args = null, ILogger _logger = null)
+        /// <param name="logger">Logger instance</param>
+        public static void StartProcessOnOsLoginUserWithoutElevated(string path, string args = null, ILogger logger = null)
         {
             bool isSystem = false;
 
@@ -109,14 +109,14 @@ namespace DalveLio.Core.Install
                         }
                         catch (Exception ex)
                         {
-                            _logger?.LogDebug($"failed to delete temporary shortcut {realPath} with error {ex.Message}");
+                            logger?.LogDebug($"failed to delete temporary shortcut {realPath} with error {ex.Message}");
                         }
                     });
                 }
             }
             catch (Exception ex)
             {
-                _logger?.LogError($"failed to launch App with error {ex.Message}");
+                logger?.LogError($"failed to launch App with error {ex.Message}");
             }
             finally
             {
