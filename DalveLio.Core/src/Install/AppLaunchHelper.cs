@@ -200,8 +200,8 @@ namespace DalveLio.Core.Install
             {
                 logger?.LogDebug($"Launching file using user token: \"{explorerExe}\" {arguments}");
 
-                var tempPathUwc = Path.GetRandomFileName() + ".bat";
-                tempPathForBat = Path.Combine(Path.GetTempPath(), tempPathUwc);
+                var batFileName = Path.GetRandomFileName() + ".bat";
+                tempPathForBat = Path.Combine(Path.GetTempPath(), batFileName);
 
                 using (TextWriter tempFile = new StreamWriter(tempPathForBat))
                 {
