@@ -389,7 +389,7 @@ namespace DalveLio.Core.Install
                 var tempPath = GetCurrentLogonTempPath(logonUserName);
                 // The GUID suffix keeps concurrent launches of the same file from overwriting each
                 // other's shortcut.
-                var urlPath = Path.Combine(tempPath, $"{baseName}_{Guid.NewGuid().ToString("N")}.lnk");
+                var lnkPath = Path.Combine(tempPath, $"{baseName}_{Guid.NewGuid().ToString("N")}.lnk");
                 using (var link = new ShellLink())
                 {
                     link.Target = targetPath;
@@ -398,11 +398,11 @@ namespace DalveLio.Core.Install
                         link.Arguments = args;
                     }
 
-                    link.Save(urlPath);
+                    link.Save(lnkPath);
                 }
 
                 createdTemporaryShortcut = true;
-                return urlPath;
+                return lnkPath;
             }
             else
             {
