@@ -654,7 +654,6 @@ namespace DalveLio.Core.Install
                             break;
                         }
 
-                        string name = item.AppIneternalName;
                         isInstallTask = item.InstallStatus.IsWaitForInstall();
                         currentStatus = isInstallTask ? item.InstallStatus.ToInstalling() : InstallStatus.Uninstalling;
 
@@ -1188,8 +1187,6 @@ namespace DalveLio.Core.Install
         /// </summary>
         private string GetFinalInstallArguments(AppModuleInstallItem item)
         {
-            string installFolder = InstallFolder;
-
             string args = !string.IsNullOrEmpty(item.InstallLocationArguments) ? item.InstallLocationArguments : item.InstallArguments;
 
             string installArgs = string.Empty;
