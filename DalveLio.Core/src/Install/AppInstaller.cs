@@ -842,9 +842,9 @@ namespace DalveLio.Core.Install
                     {
                         _logger.LogInformation($"The module {item} has already been downloaded.");
 
-                        FileInfo fileInfo1 = new FileInfo(savePath);
+                        FileInfo fileInfo = new FileInfo(savePath);
 
-                        UpdateDownloadProgress(appInstallItem, item, new FileDownloadProgressEventArgs(fileInfo1.Length, fileInfo1.Length));
+                        UpdateDownloadProgress(appInstallItem, item, new FileDownloadProgressEventArgs(fileInfo.Length, fileInfo.Length));
 
                         continue;
                     }
