@@ -252,7 +252,7 @@ namespace DalveLio.Core.Install
                             // Targets the interactive desktop so the window appears in the user's
                             // session rather than on the service's hidden desktop.
                             IntPtr desktop = Marshal.StringToHGlobalUni("winsta0\\default");
-                            sInfo.lpDesktop = (char*)(void*)desktop;
+                            sInfo.lpDesktop = (char*)desktop;
 
                             if (isHiddenWindow)
                             {
