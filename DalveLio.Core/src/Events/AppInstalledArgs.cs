@@ -16,10 +16,10 @@ namespace DalveLio.Core.Events
         public IxtelinLocalApp App { get; }
         public InstallOverrideTypes OverrideType { get; }
         /// <summary>
-        /// Counts as an install for the zero value of InstallOverrideTypes and for Force; a value
+        /// Counts as an install for None and for Force; a value
         /// matching none of these three checks sets all three flags false.
         /// </summary>
-        public bool IsInstall => OverrideType == default(InstallOverrideTypes) || OverrideType == InstallOverrideTypes.Force;
+        public bool IsInstall => OverrideType == InstallOverrideTypes.None || OverrideType == InstallOverrideTypes.Force;
         public bool IsUpdate => OverrideType == InstallOverrideTypes.PrimaryModule;
         public bool IsRepair => OverrideType == InstallOverrideTypes.All;
     }
