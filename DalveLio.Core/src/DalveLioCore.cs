@@ -194,7 +194,7 @@ namespace DalveLio.Core
         /// before the next one starts, so media for all apps is downloaded one item after another,
         /// not in parallel.
         /// </summary>
-        public async Task<List<IxtelinServerApp>> GetServerAppsAsync(IxtelinAnalytics ra,
+        public async Task<List<IxtelinServerApp>> GetServerAppsAsync(IxtelinAnalytics analytics,
             bool isOfflineMode = false,
             string epName = null, string epHash = null,
             bool isStaging = false,
@@ -203,7 +203,7 @@ namespace DalveLio.Core
             CancellationToken cancellationToken = default,
             bool isUninstall = false)
         {
-            var apps = await _manifestDownloader.GetServerAppsAsync(ra, isOfflineMode, epName, epHash, isStaging, isBeta, betaTag, locale, cancellationToken, isUninstall: isUninstall);
+            var apps = await _manifestDownloader.GetServerAppsAsync(analytics, isOfflineMode, epName, epHash, isStaging, isBeta, betaTag, locale, cancellationToken, isUninstall: isUninstall);
 
             // cache these media files
             foreach (var app in apps)
@@ -340,7 +340,7 @@ namespace DalveLio.Core
             var returnList = new Dictionary<int, IxtelinServerAppPromotionMaterial>();
 
             //get manifest
-            var manifestData = await _manifestDownloader.GetManifestAsync(ra: null, isOfflineMode: isOfflineMode,
+            var manifestData = await _manifestDownloader.GetManifestAsync(analytics: null, isOfflineMode: isOfflineMode,
                 epName: null, epHash: null,
                 isStaging: false,
                 isBeta: isBeta, betaTag: betaTag,
@@ -407,7 +407,7 @@ namespace DalveLio.Core
             var localApps = new List<IxtelinLocalApp>();
 
             // In offline mode the uninstall flag is also set.
-            var serverApps = await _manifestDownloader.GetServerAppsAsync(ra: null,
+            var serverApps = await _manifestDownloader.GetServerAppsAsync(analytics: null,
                 isOfflineMode: isOfflineMode,
                 epName: null, epHash: null,
                 isStaging: false,

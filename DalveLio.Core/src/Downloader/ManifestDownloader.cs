@@ -54,13 +54,13 @@ namespace DalveLio.Core.Downloader
             _isStaging = isStaging;
         }
 
-        public async Task<List<IxtelinServerApp>> GetServerAppsAsync(IxtelinAnalytics ra, bool isOfflineMode, string epName, string epHash, bool isStaging, bool isBeta, string betaTag, string locale, CancellationToken cancellationToken, bool isUninstall)
+        public async Task<List<IxtelinServerApp>> GetServerAppsAsync(IxtelinAnalytics analytics, bool isOfflineMode, string epName, string epHash, bool isStaging, bool isBeta, string betaTag, string locale, CancellationToken cancellationToken, bool isUninstall)
         {
             _isBeta = isBeta;
             _betaTag = betaTag;
             _locale = locale;
 
-            var manifestData = await GetManifestAsync(ra, isOfflineMode, epName, epHash, isStaging, isBeta, betaTag, locale, cancellationToken, isUninstall);
+            var manifestData = await GetManifestAsync(analytics, isOfflineMode, epName, epHash, isStaging, isBeta, betaTag, locale, cancellationToken, isUninstall);
             return manifestData.IxtelinServerApps;
         }
 
@@ -69,7 +69,7 @@ namespace DalveLio.Core.Downloader
         /// reported to analytics and thrown; for an uninstall the kept copy is read instead.
         /// Without a kept copy, offline mode throws FileNotFoundException.
         /// </summary>
-        public async Task<IxtelinServerManifestData> GetManifestAsync(IxtelinAnalytics ra, bool isOfflineMode, string epName, string epHash, bool isStaging, bool isBeta, string betaTag, string locale, CancellationToken cancellationToken, bool isUninstall)
+        public async Task<IxtelinServerManifestData> GetManifestAsync(IxtelinAnalytics analytics, bool isOfflineMode, string epName, string epHash, bool isStaging, bool isBeta, string betaTag, string locale, CancellationToken cancellationToken, bool isUninstall)
         {
             if (isOfflineMode)
             {
@@ -94,7 +94,7 @@ namespace DalveLio.Core.Downloader
             catch (Exception ex)
             {
                 _logger?.LogWarning(ex, "Failed to download the manifest.");
-                _ = ra?.SendDiagnosticsReportAsync(ex, DiagnosticsReportTypes.Critical);
+                _ = analytics?.SendDiagnosticsReportAsync(ex, DiagnosticsReportTypes.Critical);
 
                 if (isUninstall && File.Exists(_manifestCachePath))
                 {
