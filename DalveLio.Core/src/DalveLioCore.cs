@@ -105,8 +105,7 @@ namespace DalveLio.Core
                 // Configure primary HTTP handler
                 options.ConfigurePrimaryHttpMessageHandler(handler =>
                 {
-                    var httpClient = new Http2Handler();
-                    return httpClient;
+                    return new Http2Handler();
                 });
             });
             return services.BuildServiceProvider();
