@@ -103,7 +103,7 @@ namespace DalveLio.Core
                 });
 
                 // Configure primary HTTP handler
-                options.ConfigurePrimaryHttpMessageHandler(handler =>
+                options.ConfigurePrimaryHttpMessageHandler(serviceProvider =>
                 {
                     return new Http2Handler();
                 });
