@@ -18,10 +18,10 @@ namespace DalveLio.Core.Common
         /// </summary>
         public static IxtelinLaptopInfo GetDeviceInfo()
         {
-            // 🔹 Step 1: Try to get BIOS info directly from registry
+            // Try to get BIOS info directly from registry
             TryGetBIOSFromRegistry(out string systemManufacturer, out string systemProductName, out string systemSKU);
 
-            // 🔹 Step 2: Try WMI only if some registry values are missing
+            // Try WMI only if some registry values are missing
             TryGetBIOSFromWMI(ref systemManufacturer, ref systemProductName, ref systemSKU);
 
             // Empty covers both a missing registry value and a WMI property that came back null.
