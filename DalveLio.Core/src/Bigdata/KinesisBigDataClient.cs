@@ -37,7 +37,7 @@ namespace DalveLio.Core.Bigdata
         {
             Version version = Assembly.GetExecutingAssembly().GetName().Version;
             _appVersion = appVersion ?? version.ToString();
-            _credProvider = credProvider ?? new DefaultBigDataCredentialProvider() as IIxtelinBigDataCredentialProvider;
+            _credProvider = credProvider ?? new DefaultBigDataCredentialProvider();
 
             // Warm-up credential
             GetCredentialAsync(true, NoAuthUUID, null);

@@ -160,7 +160,7 @@ namespace DalveLio.Core.Common
 
         private static string GetOSVer()
         {
-            return EnvironmentVar.OSMajorVersion.ToString();
+            return EnvironmentVar.OSMajorVersion;
         }
     }
 }
