@@ -228,18 +228,18 @@ namespace DalveLio.Core.Downloader
 
             // Linked source: it is cancelled either by the caller's token or by a network-loss
             // event. This lets the inner download observe one token for both causes.
-            var tcs = new CancellationTokenSource();
+            var cts = new CancellationTokenSource();
             var networkAvailable = true;
             EventHandler<NetworkAvailabilityChangedEventArgs> networkChangedHandler = (sender, e) =>
             {
-                if (!e.IsAvailable && !tcs.IsCancellationRequested)
+                if (!e.IsAvailable && !cts.IsCancellationRequested)
                 {
                     // Set before Cancel so that the catch below sees the flag and reports a
                     // network failure rather than a plain cancellation.
                     networkAvailable = false;
                     try
                     {
-                        tcs.Cancel();
+                        cts.Cancel();
                     }
                     catch
                     { }
@@ -247,15 +247,15 @@ namespace DalveLio.Core.Downloader
             };
 
             NetworkHelper.NetworkAvailabilityChanged += networkChangedHandler;
-            // The registration is disposed when this call ends. It can fire after tcs has been
+            // The registration is disposed when this call ends. It can fire after cts has been
             // disposed, and the empty catch absorbs the resulting ObjectDisposedException.
             using var ctRegistration = ct.Register(() =>
             {
                 try
                 {
-                    if (!tcs.IsCancellationRequested)
+                    if (!cts.IsCancellationRequested)
                     {
-                        tcs.Cancel();
+                        cts.Cancel();
                     }
                 }
                 catch
@@ -264,7 +264,7 @@ namespace DalveLio.Core.Downloader
 
             try
             {
-                await InnerDownloadAsync(httpClientFactory, downloadUrl, savePath, progressChanged, logger, tcs.Token);
+                await InnerDownloadAsync(httpClientFactory, downloadUrl, savePath, progressChanged, logger, cts.Token);
             }
             catch (Exception ex)
             {
@@ -282,7 +282,7 @@ namespace DalveLio.Core.Downloader
                 // Unsubscribes from the static event so the handler and the closure it captures
                 // are not kept alive past this call.
                 NetworkHelper.NetworkAvailabilityChanged -= networkChangedHandler;
-                tcs.Dispose();
+                cts.Dispose();
             }
         }
 
