@@ -19,11 +19,11 @@ namespace DalveLio.Core.Models
                 {
                     if(app != null && app.Metadata != null && app.Metadata.AppCategory != null)
                     {
-                        foreach(IxtelinServerAppCategory rv in app.Metadata.AppCategory)
+                        foreach(IxtelinServerAppCategory category in app.Metadata.AppCategory)
                         {
-                            if(!categories.ContainsKey(rv.DisplaySequence))
+                            if(!categories.ContainsKey(category.DisplaySequence))
                             {
-                                categories.Add(rv.DisplaySequence, rv.CategoryCode);
+                                categories.Add(category.DisplaySequence, category.CategoryCode);
                             }
                         }
                     }
