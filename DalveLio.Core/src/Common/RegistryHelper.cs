@@ -259,9 +259,9 @@ namespace DalveLio.Core.Common
 *
 * @param string key, the key including path, e.g. "HKEY_LOCAL_MACHINE\\SOFTWARE\\..."
 * @param string valueName, value name
-* @param object defaultValue, the value to write
+* @param object value, the value to write
 */
-        public static void SetRegistryValue(string key, string valueName, object defaultValue)
+        public static void SetRegistryValue(string key, string valueName, object value)
         {
             // Writes only to views where the key already exists; keys are never created here.
             using (RegistryKey localRootKey = GetRegistryBaseKeyFromKeyName(RegistryView.Registry64, key, out String subKeyName))
@@ -270,7 +270,7 @@ namespace DalveLio.Core.Common
                 {
                     if (subKey != null)
                     {
-                        subKey.SetValue(valueName, defaultValue);
+                        subKey.SetValue(valueName, value);
                     }
                 }
             }
@@ -281,7 +281,7 @@ namespace DalveLio.Core.Common
                 {
                     if (subKey != null)
                     {
-                        subKey.SetValue(valueName, defaultValue);
+                        subKey.SetValue(valueName, value);
                     }
                 }
             }
