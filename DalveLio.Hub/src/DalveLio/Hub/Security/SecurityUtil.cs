@@ -62,8 +62,7 @@ namespace DalveLio.Hub.Security
             {
                 DirectorySecurity security = new DirectorySecurity();
                 SecurityIdentifier usersSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-                // This is the Creator Owner SID, despite the variable's name.
-                SecurityIdentifier everyoneSid = new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null);
+                SecurityIdentifier creatorOwnerSid = new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null);
                 SecurityIdentifier systemSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
                 SecurityIdentifier adminSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
 
@@ -77,7 +76,7 @@ namespace DalveLio.Hub.Security
                 security.AddAccessRule(new FileSystemAccessRule(usersSid, FileSystemRights.Write, AccessControlType.Deny));
                 security.AddAccessRule(new FileSystemAccessRule(usersSid, FileSystemRights.Read, AccessControlType.Deny));
 
-                security.AddAccessRule(new FileSystemAccessRule(everyoneSid, FileSystemRights.FullControl, AccessControlType.Allow));
+                security.AddAccessRule(new FileSystemAccessRule(creatorOwnerSid, FileSystemRights.FullControl, AccessControlType.Allow));
                 security.AddAccessRule(new FileSystemAccessRule(systemSid, FileSystemRights.FullControl, AccessControlType.Allow));
                 security.AddAccessRule(new FileSystemAccessRule(adminSid, FileSystemRights.FullControl, AccessControlType.Allow));
 
