@@ -317,8 +317,8 @@ public class InstallerHub : IInstallerHub
         {
             // A cached uninstall reason is sent along with the event. Without one, the event goes
             // with null reason fields.
-            var tuple = BigDataHelper.GetUninstallReasonCache(e.App.InternalName.ToLower());
-            if (tuple != null)
+            var reasonInfo = BigDataHelper.GetUninstallReasonCache(e.App.InternalName.ToLower());
+            if (reasonInfo != null)
             {
                 BigDataHelper.SendBigData(
                     log,
@@ -329,7 +329,7 @@ public class InstallerHub : IInstallerHub
                     IxtelinEventPromoteMethod.Ext_ProgramUninstall,
                     e.App.InternalName.ToLower(),
                     IxtelinSocialPlatform.None,
-                    tuple.Item1, tuple.Item2);
+                    reasonInfo.Item1, reasonInfo.Item2);
             }
             else
             {
