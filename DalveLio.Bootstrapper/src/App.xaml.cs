@@ -39,7 +39,7 @@ namespace DalveLio.Bootstrapper
         /// </summary>
         static Mutex mutexForSingleInstance;
         static ILogger? log;
-        static IxtelinAnalytics ra;
+        static IxtelinAnalytics analytics;
         static IInstallerHub installerHub;
 
         StartupOption? startupOptions;
@@ -52,8 +52,8 @@ namespace DalveLio.Bootstrapper
             // not start, a logger that writes nothing takes its place.
             log = LogUtil.SetupLogger() ?? NullLogger.Instance;
             // Analytics must exist before the exception handlers are attached, because
-            // HandleException reports through ra.
-            ra = LogUtil.SetupAnalytics();
+            // HandleException reports through analytics.
+            analytics = LogUtil.SetupAnalytics();
             SetupExceptionHandler();
             // Properties.Add throws on a repeated key, so this runs once per App instance.
             SetupGlobalConfig();
@@ -105,7 +105,7 @@ namespace DalveLio.Bootstrapper
             }
 
             // The analytics instance is handed over only on the UI path.
-            startupOptions.AnalyticTool = ra;
+            startupOptions.AnalyticTool = analytics;
             UIStarter uiStarter = new UIStarter(log, startupOptions);
             uiStarter.Run();
         }
@@ -160,7 +160,7 @@ namespace DalveLio.Bootstrapper
         {
             log?.LogCritical(exception.ToString());
             // The report is not awaited, so the handler returns without waiting for it to be sent.
-            ra.SendDiagnosticsReportAsync(exception, DiagnosticsReportTypes.Critical);
+            analytics.SendDiagnosticsReportAsync(exception, DiagnosticsReportTypes.Critical);
         }
 
         /// <summary>
