@@ -16,7 +16,7 @@ using Serilog.Events;
 using Serilog.Extensions.Logging;
 
 using ILogger = Microsoft.Extensions.Logging.ILogger;
-using SecurityIO = DalveLio.Hub.Security.SecurityUtil;
+using DalveLio.Hub.Security;
 
 namespace DalveLio.Bootstrapper
 {
@@ -42,7 +42,7 @@ namespace DalveLio.Bootstrapper
 
                 // Reading Config.LogPath creates the folder if it is missing, before its
                 // permissions change.
-                SecurityIO.RemoveUserAccessPermission(Config.LogPath);
+                SecurityUtil.RemoveUserAccessPermission(Config.LogPath);
                 log = new LoggerFactory().AddSerilog(logger).CreateLogger(Config.AppName);
             }
             catch (Exception ex)
