@@ -1,6 +1,0 @@
-using System.Runtime;
-using System.Windows;
-
-namespace DalveLio.Bootstrapper
-{
-}
