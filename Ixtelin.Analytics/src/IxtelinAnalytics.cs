@@ -171,7 +171,7 @@ namespace Ixtelin.Analytics
             // A new user triggers an immediate active report by firing the timer now, once.
             if (isUuidChanged && _isKeepAlive && !_disposed)
             {
-                _keepAliveTimer?.Change(0, -1);
+                _keepAliveTimer?.Change(0, Timeout.Infinite);
             }
         }
 
@@ -198,7 +198,7 @@ namespace Ixtelin.Analytics
                 // is one-shot and rescheduled from its callback.
                 if (Interlocked.CompareExchange(ref _keepAliveTimer, timer, null) == null)
                 {
-                    timer.Change(0, -1);
+                    timer.Change(0, Timeout.Infinite);
                 }
                 else
                 {
