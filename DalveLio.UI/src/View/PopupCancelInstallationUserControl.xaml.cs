@@ -16,14 +16,14 @@ namespace DalveLio.UI.View
         public PopupCancelInstallationUserControl()
         {
             InitializeComponent();
-            this.Loaded += ErrorPopupUserControl_Loaded;
+            this.Loaded += PopupCancelInstallationUserControl_Loaded;
         }
 
         /// <summary>
         /// Only an ErrorPopupParameters value is accepted here. Null or any other parameter type
         /// leaves the popup as laid out in XAML.
         /// </summary>
-        private void ErrorPopupUserControl_Loaded(object sender, RoutedEventArgs e)
+        private void PopupCancelInstallationUserControl_Loaded(object sender, RoutedEventArgs e)
         {
             var param = this.DialogParameter as ErrorPopupParameters;
             if (param == null)

@@ -20,14 +20,14 @@ namespace DalveLio.UI.View
         public PopupInstallChromaBetaUserControl()
         {
             InitializeComponent();
-            Loaded += PopupInstallSy4BetaUserControl_Loaded;
+            Loaded += PopupInstallChromaBetaUserControl_Loaded;
         }
 
         /// <summary>
         /// DialogParameter is read only once, when the control loads, so it must be assigned before
         /// then. A value that is not a string arrives as null.
         /// </summary>
-        private void PopupInstallSy4BetaUserControl_Loaded(object sender, RoutedEventArgs e)
+        private void PopupInstallChromaBetaUserControl_Loaded(object sender, RoutedEventArgs e)
         {
             // The title gets the name as given. The body text gets it through ToUpperFirstLetter.
             Text.SetParameter0(this.Sy4WanringTitle, this.DialogParameter as string);

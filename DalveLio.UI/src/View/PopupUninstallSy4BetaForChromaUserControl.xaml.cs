@@ -48,14 +48,14 @@ namespace DalveLio.UI.View
             // This runs first so the named elements exist before the Loaded handler or a caption
             // callback touches them.
             InitializeComponent();
-            this.Loaded += PopupUninstallSy4BetaForSy4UserControl_Loaded;
+            this.Loaded += PopupUninstallSy4BetaForChromaUserControl_Loaded;
         }
 
         /// <summary>
         /// DialogParameter is read on load, not when assigned, so set it before the control is
         /// shown. A non-string value becomes null.
         /// </summary>
-        private void PopupUninstallSy4BetaForSy4UserControl_Loaded(object sender, RoutedEventArgs e)
+        private void PopupUninstallSy4BetaForChromaUserControl_Loaded(object sender, RoutedEventArgs e)
         {
             string installingSynapseText = DialogParameter as string;
             Text.SetParameter0(this.Sy4WanringTitle, installingSynapseText);

@@ -48,14 +48,14 @@ namespace DalveLio.UI.View
             // The named elements must exist before the Loaded handler or a caption callback uses
             // them.
             InitializeComponent();
-            this.Loaded += PopupUninstallSy4ForSy4BetaUserControl_Loaded;
+            this.Loaded += PopupUninstallSy4ForChromaBetaUserControl_Loaded;
         }
 
         /// <summary>
         /// DialogParameter is read on load, not when assigned, so set it before the control is
         /// shown. A non-string value becomes null in all three texts.
         /// </summary>
-        private void PopupUninstallSy4ForSy4BetaUserControl_Loaded(object sender, RoutedEventArgs e)
+        private void PopupUninstallSy4ForChromaBetaUserControl_Loaded(object sender, RoutedEventArgs e)
         {
             string installingSynapseText = DialogParameter as string;
             Text.SetParameter0(this.Sy4WanringTitle, installingSynapseText);
