@@ -355,8 +355,7 @@ namespace DalveLio.UI.View
         /// </summary>
         private void Hyperlink_Click(object sender, RoutedEventArgs e)
         {
-            var process = Config.CustomerSupportUrl;
-            AppLaunchHelper.StartProcessOnOsLoginUserWithoutElevated(process, "");
+            AppLaunchHelper.StartProcessOnOsLoginUserWithoutElevated(Config.CustomerSupportUrl, "");
         }
     }
 }
