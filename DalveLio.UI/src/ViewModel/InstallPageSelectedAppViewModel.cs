@@ -456,11 +456,11 @@ namespace DalveLio.UI.ViewModel
                         // storage group must stay in step with IsShowNoSpaceWarnning. With no
                         // failed job, the title falls back to a fresh free-space check against
                         // AppTotalSize.
-                        if ((int)errorcode == -102)
+                        if (errorcode == InstallerErrorCodes.InstallErrorInsufficientDiskSpace)
                         {
                             title = LanguageService.GetText("Install_InsufficientStorageSpace", TextCases.Original);
                         }
-                        else if ((int)errorcode == -601 || (int)errorcode == -603 || (int)errorcode == -602)
+                        else if (errorcode == InstallerErrorCodes.InstallationServiceDownloadMetadataFailed || errorcode == InstallerErrorCodes.InstallationServiceDownloadGetStatusFailed || errorcode == InstallerErrorCodes.InstallationServiceDownloadPackageFailed)
                         {
                             title = LanguageService.GetText("Toast_Notification_Server_Unavailable_Title", TextCases.Original);
                         }
@@ -494,11 +494,11 @@ namespace DalveLio.UI.ViewModel
                     {
                         var errorcode = _installingApp.InstallerErrorCode;
                         string message;
-                        if ((int)errorcode == -102)
+                        if (errorcode == InstallerErrorCodes.InstallErrorInsufficientDiskSpace)
                         {
                             message = LanguageService.GetText("Install_InsufficientStorageSpaceDescription", TextCases.Original);
                         }
-                        else if ((int)errorcode == -601 || (int)errorcode == -603 || (int)errorcode == -602)
+                        else if (errorcode == InstallerErrorCodes.InstallationServiceDownloadMetadataFailed || errorcode == InstallerErrorCodes.InstallationServiceDownloadGetStatusFailed || errorcode == InstallerErrorCodes.InstallationServiceDownloadPackageFailed)
                         {
                             message = LanguageService.GetText("Toast_Notification_Server_Unavailable_Message", TextCases.Original);
                         }
@@ -647,7 +647,7 @@ namespace DalveLio.UI.ViewModel
                     var state = _installingApp.InstallStatus;
                     if (state.IsDownloadFailed() || state.IsInstallFailed())
                     {
-                        if ((int)_installingApp.InstallerErrorCode == -102)
+                        if (_installingApp.InstallerErrorCode == InstallerErrorCodes.InstallErrorInsufficientDiskSpace)
                         {
                             return true;
                         }
