@@ -214,8 +214,8 @@ public class MainWindowViewModel : ObservableRecipient
             // The uninstall icon is read from the icon cache: InternalName "abc" gives
             // "abc_toast_uninstall.png" under AppIconCachePath. That property must be set, or
             // ToString throws.
-            string toastCacheDirectory = Path.Combine(Application.Current.Properties["AppIconCachePath"].ToString(), $"{e.App.InternalName}_toast_uninstall.png");
-            toastNotificationHelper.SendToastNotification(e.App.PublicName, e.App.InternalName, toastCacheDirectory, DalveLioToastType.UninstallationCompleted);
+            string toastIconPath = Path.Combine(Application.Current.Properties["AppIconCachePath"].ToString(), $"{e.App.InternalName}_toast_uninstall.png");
+            toastNotificationHelper.SendToastNotification(e.App.PublicName, e.App.InternalName, toastIconPath, DalveLioToastType.UninstallationCompleted);
 
             if (e.App.InstallerErrorCode == InstallerErrorCodes.RestartRequired
                 && needRebootApp == null)
