@@ -1423,7 +1423,7 @@ namespace DalveLio.UI.ViewModel
             // same internal name is removed, whatever its key.
             if (this._serverApp.AppInternalName.ToLower() == promoteApps.ElementAt(0).Value.AppInternalName.ToLower())
             {
-                _logger?.LogInformation("{0} is self, do not promote", promoteApps.ElementAt(0).Value.AppInternalName.ToString());
+                _logger?.LogInformation("{0} is self, do not promote", promoteApps.ElementAt(0).Value.AppInternalName);
                 var promoterHead = promoteApps.ToList().FirstOrDefault(kvp => kvp.Value.AppInternalName.ToLower() == _serverApp.AppInternalName.ToLower());
                 if (promoterHead.Value != null)
                 {
