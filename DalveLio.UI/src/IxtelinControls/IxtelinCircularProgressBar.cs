@@ -38,11 +38,11 @@ public class IxtelinCircularProgressBar : ProgressBar
     // Callback when StrokeThickness changes
     private static void OnStrokeThicknessChanged(DependencyObject sender, DependencyPropertyChangedEventArgs args)
     {
-        var rabgress = (sender as IxtelinCircularProgressBar)!;
+        var progressBar = (sender as IxtelinCircularProgressBar)!;
 
         // Thickness changes both the radius and the stroke of each arc, so both are redrawn.
-        rabgress.RenderTrackArc();
-        rabgress.RenderIndicatorArc();
+        progressBar.RenderTrackArc();
+        progressBar.RenderIndicatorArc();
     }
 
     // Register the Angle DependencyProperty
@@ -63,10 +63,10 @@ public class IxtelinCircularProgressBar : ProgressBar
 
     private static void OnAngleChanged(DependencyObject sender, DependencyPropertyChangedEventArgs args)
     {
-        var rabgress = (sender as IxtelinCircularProgressBar)!;
+        var progressBar = (sender as IxtelinCircularProgressBar)!;
 
         // Only the indicator depends on Angle; the track is always a full circle.
-        rabgress.RenderIndicatorArc();
+        progressBar.RenderIndicatorArc();
     }
 
     #endregion
