@@ -135,15 +135,15 @@ public class IxtelinGallery : ItemsControl
 
         _partItemsPanel = GetTemplateChild("PART_ItemsPanel") as Panel;
         _partScrollViewer = GetTemplateChild("PART_ScrollViewer") as ScrollViewer;
-        if (_partScrollViewer is { } scrollViewer1)
+        if (_partScrollViewer is { } scrollViewer)
         {
-            scrollViewer1.ScrollChanged += _partScrollViewer_ScrollChanged;
+            scrollViewer.ScrollChanged += _partScrollViewer_ScrollChanged;
         }
 
         _partGoPreviousButton = GetTemplateChild("PART_GoPreviousButton") as Button;
-        if (_partGoPreviousButton is { } goPreviousButton2)
+        if (_partGoPreviousButton is { } goPreviousButton)
         {
-            goPreviousButton2.Command = ScrollToPreviousCommand;
+            goPreviousButton.Command = ScrollToPreviousCommand;
         }
 
         _partGoNextButton = GetTemplateChild("PART_GoNextButton") as Button;
