@@ -128,7 +128,7 @@ namespace DalveLio.UI
 
             // The lambda parameter is the service provider. The version string comes from the
             // executing assembly, in the form 1.2.3.4.
-            services.AddSingleton(provider => new KinesisBigDataClient(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString()));
+            services.AddSingleton(serviceProvider => new KinesisBigDataClient(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString()));
             // Init Ixtelin BigData
             services.AddSingleton<BigDataHelper>();
             services.AddSingleton<ToastNotificationHelper>();

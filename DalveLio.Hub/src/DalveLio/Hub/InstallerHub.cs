@@ -362,7 +362,7 @@ public class InstallerHub : IInstallerHub
 
         // One big data client is shared for the whole process and tagged with this assembly's
         // version. It is built lazily on first resolve.
-        services.AddSingleton<KinesisBigDataClient>(client => new KinesisBigDataClient(Assembly.GetExecutingAssembly().GetName().Version.ToString(), null));
+        services.AddSingleton<KinesisBigDataClient>(serviceProvider => new KinesisBigDataClient(Assembly.GetExecutingAssembly().GetName().Version.ToString(), null));
 
         return services.BuildServiceProvider();
     }
