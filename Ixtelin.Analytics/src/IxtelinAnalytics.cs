@@ -1023,7 +1023,7 @@ namespace Ixtelin.Analytics
             }
 
             string macAddr = null;
-            long macSpeed = 0;
+            long macTotalBytes = 0;
 
             // 找到全部可用的网卡 寻找网卡中发送和接收字节数最高的网卡
             var allNetworkinterface = NetworkInterface.GetAllNetworkInterfaces();
@@ -1037,10 +1037,10 @@ namespace Ixtelin.Analytics
                     IPInterfaceStatistics statistics = networkInterface.GetIPStatistics(); // this method throw exception when network is not avaiable
 
                     // The first up adapter is taken, then replaced by any with more total bytes.
-                    if (string.IsNullOrEmpty(macAddr) || macSpeed < statistics.BytesSent + statistics.BytesReceived)
+                    if (string.IsNullOrEmpty(macAddr) || macTotalBytes < statistics.BytesSent + statistics.BytesReceived)
                     {
                         macAddr = address.ToString();
-                        macSpeed = statistics.BytesSent + statistics.BytesReceived;
+                        macTotalBytes = statistics.BytesSent + statistics.BytesReceived;
                     }
                 }
             }
