@@ -6,9 +6,8 @@ using System.Management;
 namespace DalveLio.Core.Common
 {
     /// <summary>
-    /// 🔧 Ixtelin Laptop Info Helper
-    /// ⚙️ Reads BIOS info from the registry and completes missing values through WMI.
-    /// ✅ Falls back to generic values when neither source provides data.
+    /// Reads BIOS info from the registry and completes missing values through WMI.
+    /// Falls back to generic values when neither source provides data.
     /// </summary>
     public class IxtelinLaptopInfoHelper
     {
